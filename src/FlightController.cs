@@ -292,7 +292,7 @@ internal static class FlightController
     /// the target is us and sent to the target otherwise.</summary>
     public static void SetForPlayer(PlayerAvatar target, bool flight, bool noclip)
     {
-        if (target == null || !DevActions.Allowed(requireMaster: true))
+        if (target == null || !DevActions.Allowed())
             return;
 
         string steamId = SemiFunc.PlayerGetSteamID(target);
@@ -364,7 +364,7 @@ internal static class FlightController
 
     public static void ToggleTow(PlayerAvatar target)
     {
-        if (target == null || !DevActions.Allowed(requireMaster: true))
+        if (target == null || !DevActions.Allowed())
             return;
 
         string steamId = SemiFunc.PlayerGetSteamID(target);

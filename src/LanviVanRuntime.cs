@@ -1156,8 +1156,8 @@ namespace LanviVan
                     Ui.Text("<color=#9aa0aa>Powers</color>", null, 80f);
                     if (Ui.Button("Fly", null, 0f)) Moderation.Request(Moderation.Act.Fly, p);
                     if (Ui.Button("Noclip", null, 0f)) Moderation.Request(Moderation.Act.Noclip, p);
-                    if (Ui.Button("Infinite sprint", null, 0f)) Moderation.Request(Moderation.Act.InfiniteSprint, p);
-                    if (Ui.Button("Infinite battery", null, 0f)) Moderation.Request(Moderation.Act.InfiniteBattery, p);
+                    if (Ui.Button("Infinite sprint", null, 0f)) Moderation.Request(Moderation.Act.Sprint, p);
+                    if (Ui.Button("Infinite battery", null, 0f)) Moderation.Request(Moderation.Act.Battery, p);
                     Ui.EndRow();
 
                     Ui.BeginRow();
@@ -1797,7 +1797,7 @@ namespace LanviVan
             if (Ui.Button("Open next extraction")) DevActions.OpenNextExtraction();
             if (Ui.Button("Complete extraction")) DevActions.CompleteExtraction();
             if (Ui.Button("Start truck / next level")) DevActions.StartTruck();
-            if (Ui.Button("Save run")) DevActions.SaveRunNow(saveShop: false);
+            if (Ui.Button("Save run")) DevActions.SaveRunNow();
             if (Ui.Danger("Back to lobby")) DevActions.ReturnToLobby();
             Ui.Break();
             if (Ui.Danger("Kill all monsters")) DevActions.KillAllMonsters();

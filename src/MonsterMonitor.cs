@@ -106,7 +106,7 @@ namespace LanviVan
         /// <summary>Spawnable on next director tick: force Countdown to zero.</summary>
         public static void SpawnNow(EnemyParent ep)
         {
-            if (ep == null || !DevActions.Allowed(requireMaster: true)) return;
+            if (ep == null || !DevActions.Allowed()) return;
             ep.DespawnedTimerSet(0f, false);
             DevActions.NotifyF("'{0}' will arrive immediately.", ((UnityEngine.Object)ep).name);
         }
@@ -114,7 +114,7 @@ namespace LanviVan
         /// <summary>Puts the enemy into its despawn state and zeroes its spawned timer.</summary>
         public static void ForceDespawn(EnemyParent ep)
         {
-            if (ep == null || !DevActions.Allowed(requireMaster: true)) return;
+            if (ep == null || !DevActions.Allowed()) return;
             Enemy e = ep.Enemy;
             if (e != null)
             {
@@ -129,7 +129,7 @@ namespace LanviVan
         /// <summary>Permanently destroy the network object (master client only, via network ownership).</summary>
         public static void RemoveForGood(EnemyParent ep)
         {
-            if (ep == null || !DevActions.Allowed(requireMaster: true)) return;
+            if (ep == null || !DevActions.Allowed()) return;
             try
             {
                 var view = ep.GetComponent<Photon.Pun.PhotonView>();
@@ -146,14 +146,14 @@ namespace LanviVan
 
         public static void Kill(EnemyParent ep)
         {
-            if (ep == null || !DevActions.Allowed(requireMaster: true)) return;
+            if (ep == null || !DevActions.Allowed()) return;
             DevActions.KillOne(ep);
         }
 
         public static void BringHere(EnemyParent ep)
         {
             Enemy e = ep != null ? ep.Enemy : null;
-            if (e == null || !DevActions.Allowed(requireMaster: true)) return;
+            if (e == null || !DevActions.Allowed()) return;
             Vector3 dest = DevActions.InFrontOfPlayer(2.5f);
             e.EnemyTeleported(dest);
             // The grab object is teleported when present, so its physics body moves with it.
@@ -166,7 +166,7 @@ namespace LanviVan
         public static void GoTo(EnemyParent ep)
         {
             Enemy e = ep != null ? ep.Enemy : null;
-            if (e == null || !DevActions.Allowed(requireMaster: true)) return;
+            if (e == null || !DevActions.Allowed()) return;
             Transform center = e.CenterTransform != null ? e.CenterTransform : e.transform;
             // Lands 2 units behind the enemy's facing and 0.3 up, measured from its center when it
             // has one.

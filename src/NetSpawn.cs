@@ -70,7 +70,7 @@ namespace LanviVan
         /// Returns null and counts a refusal when neither pool can take it.
         /// </summary>
         internal static GameObject Instantiate(string resourcePath, GameObject prefab,
-                                               Vector3 pos, Quaternion rot, bool hostPool,
+                                               Vector3 pos, Quaternion rot, bool hostPool = false,
                                                object[] data = null)
         {
             int owner = HostOwner;

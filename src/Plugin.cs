@@ -843,7 +843,7 @@ namespace LanviVan
             // applied.
             runtimeGo.AddComponent<LanviVanRuntime>();
 
-            // Loc must be ready before any patch runs: a patch that fires during boot reads Loc.C
+            // Loc must be ready before any patch runs: a patch that fires during boot reads Loc's table
             // while it is still empty, so everything translates back to the English fallback.
             DumpTranslationList = Config.Bind("Menu", "WriteTranslationList", false,
                 "Write every line this mod shows to lang/_english.txt as you play, ready to be copied into a new "

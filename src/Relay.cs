@@ -57,6 +57,14 @@ internal static class Relay
         if (m > 0) Moderation.SendNotice(m, message);
     }
 
+    /// <summary>The formatted twin of <see cref="Echo"/>: the guest formats the English line in their own language.</summary>
+    internal static void EchoF(string english, params object[] args)
+    {
+        if (Requester == null) return;
+        var m = Moderation.ActorOf(Requester);
+        if (m > 0) Moderation.SendNoticeF(m, english, args);
+    }
+
     public static bool Mirroring
     {
         get

@@ -235,6 +235,8 @@ internal static class Scheduler
         public string Name; public System.Action Body; public System.Func<bool> Allowed;
         public When Kind; public float Interval; public float NextDue;
         public float WorstMs; public float LastMs; public int Runs; public int Deferrals;
+        /// <summary>Milliseconds spent since the last <see cref="ResetTotals"/>.</summary>
+        public double TotalMs;
     }
 
     private static readonly List<Task> _tasks = new List<Task>();
@@ -283,6 +285,7 @@ internal static class Scheduler
             var ms = (float)_watch.Elapsed.TotalMilliseconds;
             // Runs that threw are timed and counted too.
             t.LastMs = ms; t.Runs++; if (ms > t.WorstMs) t.WorstMs = ms;
+            t.TotalMs += ms;
             spent += ms;
         }
         // This covers every task that ran this frame, not only the paced ones.
@@ -326,6 +329,29 @@ internal static class Scheduler
 
     /// <summary>Clears the worst-case, run and deferral counters.</summary>
     internal static void ResetStats() { foreach (var t in _tasks) { t.WorstMs = 0f; t.Runs = 0; t.Deferrals = 0; } }
+
+    /// <summary>Each task's time since <see cref="ResetTotals"/> in microseconds per frame, dearest first,
+    /// after their sum: "us/f=12.3 AntiCheat.Poll=4.1 Relay.Tick=2.0". Tasks under 0.05 are left out.</summary>
+    internal static string TotalsPerFrame(int frames)
+    {
+        if (frames <= 0) frames = 1;
+        var ordered = new List<Task>(_tasks);
+        ordered.Sort((a, b) => b.TotalMs.CompareTo(a.TotalMs));
+        double sum = 0;
+        foreach (var t in ordered) sum += t.TotalMs;
+        var sb = new StringBuilder();
+        sb.Append("us/f=").Append((sum * 1000.0 / frames).ToString("0.0"));
+        foreach (var t in ordered)
+        {
+            double us = t.TotalMs * 1000.0 / frames;
+            if (us < 0.05) break;
+            sb.Append(' ').Append(t.Name).Append('=').Append(us.ToString("0.0"));
+        }
+        return sb.ToString();
+    }
+
+    /// <summary>Starts a new window for <see cref="TotalsPerFrame"/>.</summary>
+    internal static void ResetTotals() { foreach (var t in _tasks) t.TotalMs = 0; }
 
     private static string Short(string name)
     {
