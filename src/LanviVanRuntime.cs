@@ -288,7 +288,7 @@ namespace LanviVan
             Scheduler.Add("ItemControl.Tick",           ItemControl.Tick,           Scheduler.When.Paced, 0.5f,  hostOnly);
             Scheduler.Add("ItemControl.TickChargingStations", ItemControl.TickChargingStations, Scheduler.When.Paced, 0.2f, hostOnly);
             Scheduler.Add("HostLockout.TickLobbySize",  HostLockout.TickLobbySize,  Scheduler.When.Paced, 1f,    hostOnly);
-            Scheduler.Add("FourthSlot.Tick",            FourthSlot.Tick,            Scheduler.When.Paced, 0.5f,  hostOnly);
+            Scheduler.Add("FourthSlot.Tick",            FourthSlot.Tick,            Scheduler.When.Frame, 0f,    hostOnly);
             Scheduler.Add("PlayerPunish.AutoReviveTick", PlayerPunish.AutoReviveTick, Scheduler.When.Paced, 0.5f,  hostOnly);
             Scheduler.Add("CartDimension.Tick",         CartDimension.Tick,         Scheduler.When.Paced, 0.1f,  hostOnly);
             Scheduler.Add("CartDimension.FollowCarts",  CartDimension.FollowCarts,  Scheduler.When.Frame, 0f,    hostOnly);
