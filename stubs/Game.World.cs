@@ -107,7 +107,8 @@ public static class GameStandIn // stand-in only
           .Append(rm != null && rm.restarting ? " (loading)" : "")
           .Append("  debugLevel: ").Append(rm != null && rm.debugLevel != null ? rm.debugLevel.name : "-")
           .Append("  mode: ").Append(SemiFunc.IsMultiplayer() ? "multiplayer" : "single player")
-          .Append("  currency: $").Append(cur).Append("K  extracted: $").Append(haul).Append('\n');
+          .Append("  currency: $").Append(cur).Append("K  extracted: $").Append(haul)
+          .Append(Object.FindObjectsOfType<CurrencyUI>().FirstOrDefault()?.Text is TextMeshProUGUI hudText ? "  hud " + hudText.text : "").Append('\n');
         if (PhotonNetwork.InRoom)
             sb.Append("Room: ").Append(PhotonNetwork.CurrentRoom.Name).Append("  master: actor ").Append(PhotonNetwork.CurrentRoom.MasterClientId)
               .Append("  players: ").Append(PhotonNetwork.CurrentRoom.PlayerCount).Append('/').Append(PhotonNetwork.CurrentRoom.MaxPlayers).Append('\n');
@@ -131,6 +132,15 @@ public static class GameStandIn // stand-in only
                 .Select(t => sm.dictionaryOfDictionaries.TryGetValue("playerUpgrade" + t, out var d) && d.TryGetValue(p.steamID, out var v) && v != 0 ? t + "=" + v : null)
                 .Where(s => s != null));
             if (ups.Length > 0) sb.Append("    upgrades: ").Append(ups).Append('\n');
+            var pcon = p.isLocal ? PlayerController.instance : null;   // the own body and looks
+            var wing = p.GetComponentInChildren<ItemUpgradePlayerTumbleWingsLogic>(true);
+            if (pcon != null)
+                sb.Append("    self: gravity ").Append(pcon.rb != null && pcon.rb.useGravity ? "on " : "off ").Append(pcon.CustomGravity.ToString("0.#"))
+                  .Append("  colliders off ").Append(pcon.GetComponentsInChildren<Collider>(true).Count(c => !c.enabled))
+                  .Append("  camera ").Append(Camera.main != null ? Camera.main.transform.position.ToString() : "-")
+                  .Append("  torch ").Append(FlashlightController.Instance?.spotlight?.color.ToString() ?? "-")
+                  .Append("  wings ").Append(wing != null && wing.transformWings != null && wing.transformWings.gameObject.activeSelf ? "shown" : "hidden")
+                  .Append("  sent rotation ").Append(p.sentRotation.eulerAngles).Append('\n');
         }
 
         var enemies = Object.FindObjectsOfType<EnemyParent>();

@@ -1295,6 +1295,7 @@ public class ItemUpgradePlayerTumbleWingsLogic : MonoBehaviour
     public PhysGrabObject physGrabObject;
     public PlayerTumble playerTumble;
     public Transform transformWings;
+    bool shown;
 
     /// <summary>With the wings upgrade, a tumbling player shows wings and glides (falls slower).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1304,8 +1305,12 @@ public class ItemUpgradePlayerTumbleWingsLogic : MonoBehaviour
         int level = 0;
         StatsManager.instance?.dictionaryOfDictionaries["playerUpgradeTumbleWings"].TryGetValue(avatar.steamID, out level);
         bool on = avatar.isTumbling && level > 0;
-        if (transformWings != null && transformWings.gameObject.activeSelf != on) transformWings.gameObject.SetActive(on);
-        if (lightWings != null) lightWings.enabled = on;
+        if (on != shown)   // the wings change when the tumble state does
+        {
+            shown = on;
+            if (transformWings != null) transformWings.gameObject.SetActive(on);
+            if (lightWings != null) lightWings.enabled = on;
+        }
         var rb = physGrabObject.rb;
         if (on && rb != null && rb.velocity.y < -1f) rb.velocity = new Vector3(rb.velocity.x, -1f, rb.velocity.z);
     }
@@ -1354,12 +1359,22 @@ public class ItemGun : MonoBehaviour
 
     void Awake() { if (hurtCollider == null) hurtCollider = GetComponentInChildren<HurtCollider>(true); }
 
-    /// <summary>Fires: costs battery and hurts the nearest spawned enemy in range.</summary>
+    bool bulletInFlight;
+
+    /// <summary>Fires: costs battery; the bullet lands on the gun's next Update.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootBulletRPC()
     {
         var battery = GetComponent<ItemBattery>();
         if (battery != null) battery.batteryLife = Mathf.Max(0f, battery.batteryLife - ShotCost);
+        bulletInFlight = true;
+    }
+
+    /// <summary>A bullet in flight hurts the nearest spawned enemy in range with the hurt collider's damage.</summary>
+    void Update()
+    {
+        if (!bulletInFlight) return;
+        bulletInFlight = false;
         EnemyHealth target = null;
         float best = Range * Range;
         foreach (var ep in Object.FindObjectsOfType<EnemyParent>())
@@ -1453,11 +1468,13 @@ public class CameraAim : MonoBehaviour
         var me = PlayerAvatar.instance;
         if (me == null) return;
         var im = InputManager.instance;
-        if (im != null && im.disableAimingTimer > 0f) return;
-        Vector3 want = me.transform.rotation.eulerAngles;
-        float maxStep = 10000f * Time.deltaTime;
-        aimYaw += Mathf.Clamp(Turn(aimYaw, want.y), -maxStep, maxStep);
-        aimPitch += Mathf.Clamp(Turn(aimPitch, want.x), -maxStep, maxStep);
+        if (im == null || im.disableAimingTimer <= 0f)   // held aiming stops the turning; the camera still follows
+        {
+            Vector3 want = me.transform.rotation.eulerAngles;
+            float maxStep = 10000f * Time.deltaTime;
+            aimYaw += Mathf.Clamp(Turn(aimYaw, want.y), -maxStep, maxStep);
+            aimPitch += Mathf.Clamp(Turn(aimPitch, want.x), -maxStep, maxStep);
+        }
         transform.SetPositionAndRotation(me.transform.position + Vector3.up * 1.5f, Quaternion.Euler(aimPitch, aimYaw, 0f));
     }
 
