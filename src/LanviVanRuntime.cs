@@ -285,7 +285,7 @@ namespace LanviVan
             Scheduler.Add("Wealth.Tick",                Wealth.Tick,                Scheduler.When.Paced, 0.25f, hostOnly);
             Scheduler.Add("DevActions.Tick",            DevActions.Tick,            Scheduler.When.Paced, 0.1f,  hostOnly);
             Scheduler.Add("MonsterMonitor.Tick",        MonsterMonitor.Tick,        Scheduler.When.Paced, 0.25f, hostOnly);
-            Scheduler.Add("ItemControl.Tick",           ItemControl.Tick,           Scheduler.When.Paced, 0.5f,  hostOnly);
+            Scheduler.Add("ItemControl.Tick",           ItemControl.Tick,           Scheduler.When.Paced, 0.02f, hostOnly);
             Scheduler.Add("ItemControl.TickChargingStations", ItemControl.TickChargingStations, Scheduler.When.Paced, 0.2f, hostOnly);
             Scheduler.Add("HostLockout.TickLobbySize",  HostLockout.TickLobbySize,  Scheduler.When.Paced, 1f,    hostOnly);
             Scheduler.Add("FourthSlot.Tick",            FourthSlot.Tick,            Scheduler.When.Paced, 0.5f,  hostOnly);
