@@ -283,7 +283,7 @@ namespace LanviVan
             var run = RunManager.instance;
             if (run == null || run.levels == null) return null;
 
-            foreach (var level in run.levels)
+            foreach (var level in new[] { run.levelCurrent })
             {
                 if (level == null || level.ValuablePresets == null) continue;
                 foreach (var preset in level.ValuablePresets)
