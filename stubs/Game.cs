@@ -635,6 +635,11 @@ public class PlayerAvatar : MonoBehaviour
         serializeTimer = 0.1f;
         OnPhotonSerializeView(new PhotonStream(true), new PhotonMessageInfo(PhotonNetwork.LocalPlayer));
     }
+
+    /// <summary>Stand-in only: this player's own client calls PhotonNetwork.SetMasterClient on itself
+    /// (a cheat client can); the switch reaches this process as Photon's master event (208) from it.</summary>
+    public void TakeMasterClient() // stand-in only
+        => PhotonNetwork.Deliver(new ExitGames.Client.Photon.EventData { Code = 208, Sender = photonView.OwnerActorNr, CustomData = photonView.OwnerActorNr });
 }
 
 public class PlayerAvatarVisuals : MonoBehaviour
