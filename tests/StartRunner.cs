@@ -43,10 +43,54 @@ public sealed class StartRun
         psi.ArgumentList.Add(run.Sandbox);
         using var p = Process.Start(psi)!;
         var err = p.StandardError.ReadToEndAsync();
-        p.StandardInput.Write(script.Replace("\r", "") + "\nquit\n");
+        var seen = new List<string>();
+        p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (seen) seen.Add(e.Data); };
+        p.BeginOutputReadLine();
+        int dumps = 0;
+        foreach (string line in (script.Replace("\r", "") + "\nquit").Split('\n'))
+        {
+            if (line.Trim() == "world") dumps++;
+            if (!line.StartsWith('@')) { p.StandardInput.WriteLine(line); continue; }
+            // The start has run every line before once this `world` dump is out; the frame lets
+            // a click before settle into the listing.
+            p.StandardInput.WriteLine("frames 1\nmenu\nworld");
+            p.StandardInput.Flush();
+            dumps++;
+            string[] now;
+            var until = DateTime.UtcNow.AddSeconds(60);
+            do { Thread.Sleep(10); lock (seen) now = seen.ToArray(); }
+            while (now.Count(l => l.StartsWith("Level: ")) < dumps && !p.HasExited && DateTime.UtcNow < until);
+            string input;
+            try { input = run.At(line, now); }
+            catch { p.Kill(); throw; }
+            if (input != null) p.StandardInput.WriteLine(input);
+        }
         p.StandardInput.Close();
-        run.Output = p.StandardOutput.ReadToEnd() + err.Result;
         if (!p.WaitForExit(120_000)) p.Kill();
+        p.WaitForExit();
+        run.Output = string.Join("\n", seen) + "\n" + err.Result;
         return run;
+    }
+
+    /// <summary>
+    /// A script line starting with '@', done by the runner once the start has run the lines before:
+    /// `@click TEXT` clicks the first control captioned TEXT in the listing just made; `@type TEXT|VALUE`
+    /// types VALUE into the first text field after it; `@append FILE|LINE` appends LINE ("\t" a tab)
+    /// to a file in the sandbox, as another program would.
+    /// </summary>
+    string At(string line, string[] output)
+    {
+        string[] w = line.Substring(1).Split(' ', 2), arg = w[1].Split('|', 2);
+        if (w[0] == "append")
+        {
+            File.AppendAllText(Path.Combine(Sandbox, arg[0]), arg[1].Replace("\\t", "\t") + "\n");
+            return null;
+        }
+        int from = Array.FindLastIndex(output, l => l.StartsWith("   0 Window"));
+        var menu = from < 0 ? new List<string>() : output.Skip(from).TakeWhile(l => !l.StartsWith("Level: ")).ToList();
+        int at = menu.FindIndex(l => l.Length > 5 && l.Substring(5).Split("  ", 2).Last() == arg[0]);
+        if (at < 0) throw new InvalidOperationException("no control '" + arg[0] + "' in the menu");
+        if (w[0] == "type") at += menu.Skip(at).TakeWhile(l => !l.Contains(" TextField")).Count();
+        return (w[0] == "type" ? "type " : "click ") + menu[at].Trim().Split(' ')[0] + (w[0] == "type" ? " " + arg[1] : "");
     }
 }
