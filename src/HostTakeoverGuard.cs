@@ -46,18 +46,13 @@ internal static class HostTakeoverGuard
 
     private static void React(Room room, int newHost, TakeoverPolicy.Outcome outcome)
     {
-        // A hijack whose reclaim the rate limit held back still holds: it is reclaimed below, not reported again.
-        bool held = outcome == TakeoverPolicy.Outcome.Steady && _policy.Watching && newHost != _policy.LegitimateHost;
-        if (outcome != TakeoverPolicy.Outcome.Hijack && !held) return;
+        if (outcome != TakeoverPolicy.Outcome.Hijack) return;
 
-        if (!held)
-        {
-            _blockedCount++;
-            Plugin.Log.LogWarning($"[LanviVan] Blocked a master-client switch to {NameOf(newHost)} — {NameOf(_policy.LegitimateHost)} is still in the lobby. ({_blockedCount} attempt(s) this session.)");
-            // The report is raised only on the legitimate host's own client (no longer master here).
-            if (PhotonNetwork.LocalPlayer != null && PhotonNetwork.LocalPlayer.ActorNumber == _policy.LegitimateHost)
-                AntiCheat.Raise(SteamIdOf(newHost), NameOf(newHost), "tried to take master client away from the host");
-        }
+        _blockedCount++;
+        Plugin.Log.LogWarning($"[LanviVan] Blocked a master-client switch to {NameOf(newHost)} — {NameOf(_policy.LegitimateHost)} is still in the lobby. ({_blockedCount} attempt(s) this session.)");
+        // The report is raised only on the legitimate host's own client (no longer master here).
+        if (PhotonNetwork.LocalPlayer != null && PhotonNetwork.LocalPlayer.ActorNumber == _policy.LegitimateHost)
+            AntiCheat.Raise(SteamIdOf(newHost), NameOf(newHost), "tried to take master client away from the host");
 
         // Push the host back up.
         var legit = room.GetPlayer(_policy.LegitimateHost);

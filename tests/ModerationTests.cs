@@ -115,15 +115,6 @@ public class ModerationTests
     }
 
     [Fact]
-    public void TakeoverGuardReclaimsASecondHijackHeldBackByTheRateLimit()
-    {
-        var run = StartRun.Go("frames 5\ngame PlayerAvatar 1 TakeMasterClient\ngame PlayerAvatar 2 TakeMasterClient\nframes 120\nworld");
-        Assert.Equal(2, run.Lines("Blocked a master-client switch").Length);
-        Assert.Equal(2, run.Lines("Asked Photon to put Host back").Length);
-        Assert.Contains("master: actor 1", run.Output);
-    }
-
-    [Fact]
     public void VoiceMonitorShowsMetersLogsTheLoudPlayerAndDrawsTheBanner()
     {
         var run = StartRun.Go("frames 200\nkey Backquote\nmenu", cfg: "[Voice]\nLoudThreshold = 0.05\nNotify = true\n");
