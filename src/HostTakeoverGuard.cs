@@ -50,8 +50,8 @@ internal static class HostTakeoverGuard
 
         _blockedCount++;
         Plugin.Log.LogWarning($"[LanviVan] Blocked a master-client switch to {NameOf(newHost)} — {NameOf(_policy.LegitimateHost)} is still in the lobby. ({_blockedCount} attempt(s) this session.)");
-        // The report is raised only when this client is master or in single player.
-        if (SemiFunc.IsMasterClientOrSingleplayer())
+        // The report is raised only on the legitimate host's own client (no longer master here).
+        if (PhotonNetwork.LocalPlayer != null && PhotonNetwork.LocalPlayer.ActorNumber == _policy.LegitimateHost)
             AntiCheat.Raise(SteamIdOf(newHost), NameOf(newHost), "tried to take master client away from the host");
 
         // Push the host back up.
