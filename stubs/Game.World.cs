@@ -124,6 +124,7 @@ public static class GameStandIn // stand-in only
               .Append("  at ").Append(p.transform.position)
               .Append(p.deadSet ? "  DEAD" : p.isDisabled ? "  disabled" : "  alive")
               .Append(p.isTumbling ? "  tumbling" : "")
+              .Append(p.isLocal && PlayerController.instance != null && PlayerController.instance.Crouching ? "  crouching" : "")
               .Append(h != null && h.godMode ? "  god" : "")
               .Append(h != null && h.eyeOverride != PlayerHealth.EyeOverrideState.None ? "  eyes " + h.eyeOverride : "")
               .Append(p.isLocal ? "  (local)" : "").Append(p.tumble != null ? "  tumble" + Grab(p.tumble) : "").Append('\n');

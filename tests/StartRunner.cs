@@ -24,6 +24,14 @@ public sealed class StartRun
         return int.Parse(line.Trim().Split(' ')[0]);
     }
 
+    /// <summary>As Control(text), the first such control after the line holding `after` (e.g. "▾ Player 2", a card).</summary>
+    public int Control(string text, string after)
+    {
+        var lines = Output.Substring(Output.LastIndexOf("   0 Window", StringComparison.Ordinal)).Split('\n');
+        string line = lines.SkipWhile(l => !l.Contains(after)).First(l => l.Contains("  " + text));
+        return int.Parse(line.Trim().Split(' ')[0]);
+    }
+
     public static StartRun Go(string script, string args = "host --players 3", string cfg = null)
     {
         var run = new StartRun { Sandbox = Path.Combine(Path.GetTempPath(), "lanvivan-" + Guid.NewGuid().ToString("N")) };
