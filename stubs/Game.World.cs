@@ -125,6 +125,7 @@ public static class GameStandIn // stand-in only
               .Append(p.deadSet ? "  DEAD" : p.isDisabled ? "  disabled" : "  alive")
               .Append(p.isTumbling ? "  tumbling" : "")
               .Append(h != null && h.godMode ? "  god" : "")
+              .Append(p.isLocal && DebugCommandHandler.instance != null && DebugCommandHandler.instance.infiniteEnergy ? "  infinite energy" : "")
               .Append(h != null && h.eyeOverride != PlayerHealth.EyeOverrideState.None ? "  eyes " + h.eyeOverride : "")
               .Append(p.isLocal ? "  (local)" : "").Append(p.tumble != null ? "  tumble" + Grab(p.tumble) : "").Append('\n');
             var ups = sm == null ? "" : string.Join(" ", PunManager.UpgradeMethods.Keys

@@ -614,8 +614,17 @@ namespace Photon.Pun
             var room = CurrentRoom;
             if (room == null) return;
             if (LocalPlayer != null && actor == LocalPlayer.ActorNumber) { Deliver(e); return; }
-            if (room.Players.ContainsKey(actor)) Transport?.Invoke(actor, e);
+            if (room.Players.ContainsKey(actor))
+            {
+                if (Transport != null) Transport(actor, e);
+                else if (e.Code < RpcCode) Console.WriteLine($"[Photon] event {e.Code} to actor {actor} (no process there): {Show(e.CustomData)}"); // stand-in only
+            }
         }
+
+        /// <summary>A payload as text for the line above.</summary>
+        private static string Show(object v) => v is System.Collections.IList a && !(v is byte[]) // stand-in only
+            ? "[" + string.Join(", ", System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<object>(a), Show)) + "]"
+            : v is byte[] b ? b.Length + " bytes" : v == null ? "null" : v.ToString();
 
         internal static void SendToOthers(EventData e)
         {

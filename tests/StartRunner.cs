@@ -43,10 +43,37 @@ public sealed class StartRun
         psi.ArgumentList.Add(run.Sandbox);
         using var p = Process.Start(psi)!;
         var err = p.StandardError.ReadToEndAsync();
-        p.StandardInput.Write(script.Replace("\r", "") + "\nquit\n");
+        var log = new System.Text.StringBuilder();
+        p.OutputDataReceived += (_, e) => { lock (log) { if (e.Data != null) log.Append(e.Data).Append('\n'); Monitor.PulseAll(log); } };
+        p.BeginOutputReadLine();
+        int taps = 0;
+        foreach (string line in (script.Replace("\r", "") + "\nquit").Split('\n'))
+            p.StandardInput.WriteLine(line.StartsWith("tap ") ? Tap(p, log, line.Substring(4), ++taps) : line);
         p.StandardInput.Close();
-        run.Output = p.StandardOutput.ReadToEnd() + err.Result;
         if (!p.WaitForExit(120_000)) p.Kill();
+        p.WaitForExit();
+        run.Output = log + err.Result;
         return run;
+    }
+
+    /// <summary>`tap A > B` in a script: clicks the first control whose text starts with B after the first that
+    /// starts with A, in the menu as it stands then (numbers shift as the menu changes); `tap A > B := T` types T.</summary>
+    static string Tap(Process p, System.Text.StringBuilder log, string path, int n)
+    {
+        string mark = $"unknown command 'tap#{n}'";
+        int from;
+        lock (log) from = log.Length;
+        p.StandardInput.WriteLine("menu");
+        p.StandardInput.WriteLine("tap#" + n);
+        p.StandardInput.Flush();
+        string text;
+        lock (log) while (!(text = log.ToString()).Contains(mark) && Monitor.Wait(log, 60_000)) { }
+        text = text.Substring(from, Math.Max(0, text.IndexOf(mark, from, StringComparison.Ordinal) - from));
+        var controls = text.Substring(Math.Max(0, text.LastIndexOf("   0 Window", StringComparison.Ordinal))).Split('\n')
+            .Select(l => l.Trim().Split(' ', 3)).Where(w => w.Length == 3 && int.TryParse(w[0], out _)).ToList();
+        int at = -1, eq = path.IndexOf(" := ", StringComparison.Ordinal);
+        foreach (string part in (eq < 0 ? path : path.Substring(0, eq)).Split('>').Select(x => x.Trim()))
+            if ((at = controls.FindIndex(at + 1, w => w[2].Trim().StartsWith(part, StringComparison.Ordinal))) < 0) break;
+        return at < 0 ? $"tap: no control '{path}'" : eq < 0 ? "click " + controls[at][0] : $"type {controls[at][0]} {path.Substring(eq + 4)}";
     }
 }
