@@ -54,22 +54,22 @@ public sealed class StartRun
         var seen = new List<string>();
         p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (seen) seen.Add(e.Data); };
         p.BeginOutputReadLine();
-        int dumps = 0;
+        int syncs = 0;
         foreach (string line in (script.Replace("\r", "") + "\nquit").Split('\n'))
         {
-            if (line.Trim() == "world") dumps++;
-            if (!line.StartsWith('@')) { p.StandardInput.WriteLine(line); continue; }
-            // The start has run every line before once this `world` dump is out; the frame lets
+            bool tap = line.StartsWith("tap ");
+            if (!tap && !line.StartsWith('@')) { p.StandardInput.WriteLine(line); continue; }
+            // The start has run every line before once the marker comes back; for '@' the frame lets
             // a click before settle into the listing.
-            p.StandardInput.WriteLine("frames 1\nmenu\nworld");
+            string mark = $"unknown command 'sync#{++syncs}'";
+            p.StandardInput.WriteLine((tap ? "menu" : "frames 1\nmenu\nworld") + "\nsync#" + syncs);
             p.StandardInput.Flush();
-            dumps++;
             string[] now;
             var until = DateTime.UtcNow.AddSeconds(60);
             do { Thread.Sleep(10); lock (seen) now = seen.ToArray(); }
-            while (now.Count(l => l.StartsWith("Level: ")) < dumps && !p.HasExited && DateTime.UtcNow < until);
+            while (!now.Any(l => l.Contains(mark)) && !p.HasExited && DateTime.UtcNow < until);
             string input;
-            try { input = run.At(line, now); }
+            try { input = tap ? Tap(now, line.Substring(4)) : run.At(line, now); }
             catch { p.Kill(); throw; }
             if (input != null) p.StandardInput.WriteLine(input);
         }
@@ -100,5 +100,18 @@ public sealed class StartRun
         if (at < 0) throw new InvalidOperationException("no control '" + arg[0] + "' in the menu");
         if (w[0] == "type") at += menu.Skip(at).TakeWhile(l => !l.Contains(" TextField")).Count();
         return (w[0] == "type" ? "type " : "click ") + menu[at].Trim().Split(' ')[0] + (w[0] == "type" ? " " + arg[1] : "");
+    }
+
+    /// <summary>`tap A > B` in a script: clicks the first control whose text starts with B after the first that
+    /// starts with A, in the menu as it stands then (numbers shift as the menu changes); `tap A > B := T` types T.</summary>
+    static string Tap(string[] output, string path)
+    {
+        string text = string.Join("\n", output);
+        var controls = text.Substring(Math.Max(0, text.LastIndexOf("   0 Window", StringComparison.Ordinal))).Split('\n')
+            .Select(l => l.Trim().Split(' ', 3)).Where(w => w.Length == 3 && int.TryParse(w[0], out _)).ToList();
+        int at = -1, eq = path.IndexOf(" := ", StringComparison.Ordinal);
+        foreach (string part in (eq < 0 ? path : path.Substring(0, eq)).Split('>').Select(x => x.Trim()))
+            if ((at = controls.FindIndex(at + 1, w => w[2].Trim().StartsWith(part, StringComparison.Ordinal))) < 0) break;
+        return at < 0 ? $"tap: no control '{path}'" : eq < 0 ? "click " + controls[at][0] : $"type {controls[at][0]} {path.Substring(eq + 4)}";
     }
 }
