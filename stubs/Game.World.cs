@@ -221,6 +221,32 @@ public static class GameStandIn // stand-in only
         Object.Destroy(avatar.gameObject);
     }
 
+    /// <summary>Stand-in only: a player the room server announces enters the room and gets an
+    /// avatar at the next spawn point (as GenerateLevel places the players).</summary>
+    public static void PlayerJoined(Player player) // stand-in only
+    {
+        var room = PhotonNetwork.CurrentRoom;
+        if (room == null || room.GetPlayer(player.ActorNumber) != null) return;
+        room.AddPlayer(player);
+        CreateAvatar(player.ActorNumber, player.NickName, false);
+        var spawns = Object.FindObjectsOfType<SpawnPoint>();
+        var players = SemiFunc.PlayerGetAll();
+        var at = spawns.Length > 0 ? spawns[(players.Count - 1) % spawns.Length].transform.position : Vector3.zero;
+        players[players.Count - 1].SpawnRPC(at, Quaternion.identity, true, default);
+        Log(player.NickName + " (actor " + player.ActorNumber + ") joined the room.");
+    }
+
+    /// <summary>Stand-in only: a player the room server says is gone leaves the room; its avatar goes.</summary>
+    public static void PlayerLeft(int actor) // stand-in only
+    {
+        var player = PhotonNetwork.CurrentRoom?.GetPlayer(actor);
+        var avatar = SemiFunc.PlayerGetAll().FirstOrDefault(p => p.photonView != null && p.photonView.OwnerActorNr == actor);
+        if (player == null && avatar == null) return;
+        Log((player != null ? player.NickName : avatar.playerName) + " (actor " + actor + ") left the room.");
+        if (player != null) PhotonNetwork.CurrentRoom.RemovePlayer(player);
+        RemoveAvatar(avatar);
+    }
+
     /// <summary>The orb a killed enemy leaves: a room object in a networked game.</summary>
     internal static void SpawnOrb(EnemyParent.Difficulty tier, Vector3 at)
     {

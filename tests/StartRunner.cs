@@ -24,8 +24,21 @@ public sealed class StartRun
         return int.Parse(line.Trim().Split(' ')[0]);
     }
 
+    /// <summary>A TCP port free right now on 127.0.0.1 (for a start's --port).</summary>
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>Runs one start to its end. Without --port in args it gets a free one, so parallel
+    /// hosts don't share the room server's port.</summary>
     public static StartRun Go(string script, string args = "host --players 3", string cfg = null)
     {
+        if (!args.Contains("--port")) args += " --port " + FreePort();
         var run = new StartRun { Sandbox = Path.Combine(Path.GetTempPath(), "lanvivan-" + Guid.NewGuid().ToString("N")) };
         if (cfg != null)
         {
