@@ -431,17 +431,32 @@ namespace UnityEngine
 
         public static void FlexibleSpace() => Place(0f, 0f);
 
-        /// <summary>Records the window, runs its function at once (window-local layout) and returns the rect.</summary>
+        /// <summary>Records the window and returns the rect; as in Unity, its function runs after the OnGUI
+        /// that placed it has returned (RunWindows, at the end of the pass), under the skin it was placed with.</summary>
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
         {
             GUIStandIn.Record("Window", text, "");
-            var outer = _groups;
-            var outerLast = LastRect;
-            var pad = GUI.skin.window?.padding ?? new RectOffset(0, 0, 0, 0);
-            _groups = NewStack(pad.left, pad.top);
-            try { func?.Invoke(id); }
-            finally { _groups = outer; LastRect = outerLast; }
+            _windows.Add((id, func, GUI.skin));
             return screenRect;
+        }
+
+        private static readonly List<(int Id, GUI.WindowFunction Func, GUISkin Skin)> _windows = new List<(int, GUI.WindowFunction, GUISkin)>();
+
+        // Calls the functions of the windows placed in this pass (window-local layout); a throw is printed.
+        internal static void RunWindows()
+        {
+            var placed = _windows.ToArray();
+            _windows.Clear();
+            foreach (var w in placed)
+            {
+                var outerSkin = GUI.skin;
+                GUI.skin = w.Skin;
+                var pad = GUI.skin.window?.padding ?? new RectOffset(0, 0, 0, 0);
+                _groups = NewStack(pad.left, pad.top);
+                try { w.Func?.Invoke(w.Id); }
+                catch (Exception e) { StandIn.Report(e); }
+                finally { GUI.skin = outerSkin; ResetLayout(); }
+            }
         }
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption('W', width);
@@ -503,6 +518,7 @@ namespace UnityEngine
         /// <summary>Ends the pass; inputs whose control was not drawn (or is of another kind) are dropped.</summary>
         public static void EndPass()
         {
+            GUILayout.RunWindows();
             _last = _current;
             _current = new List<GUIControl>();
             _active = new Dictionary<int, Input>();
