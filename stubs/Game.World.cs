@@ -41,6 +41,14 @@ public static class GameStandIn // stand-in only
         assets.enemyValuableBig = catalog.Orbs[2];
         Manager<InputManager>("Input Manager");
         Manager<MenuManager>("Menu Manager");
+        if (UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales == null)
+        {   // the game's languages; English selected
+            var provider = new UnityEngine.Localization.Settings.LocalesProvider();
+            foreach (string code in new[] { "en", "de", "fr", "ja", "zh-CN", "zh-TW" })
+                provider.Locales.Add(new UnityEngine.Localization.Locale { Identifier = new UnityEngine.Localization.LocaleIdentifier(code) });
+            UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales = provider;
+            UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = provider.Locales[0];
+        }
         Manager<DebugCommandHandler>("Debug Command Handler");
         Manager<DebugConsoleUI>("Debug Console");
         Manager<GameDirector>("Game Director");
@@ -187,12 +195,14 @@ public static class GameStandIn // stand-in only
         var inv = Inventory.instance;
         if (inv != null)
             sb.Append("Inventory: ").Append(string.Join(" | ", inv.inventorySpots.Select((s, i) => (i + 1) + ": " + (s != null && s.CurrentItem != null ? s.CurrentItem.name : "empty")))).Append('\n');
+        sb.Append("Cursor: ").Append(Cursor.lockState == CursorLockMode.Locked ? "locked" : "free").Append(Cursor.visible ? ", shown" : ", hidden").Append('\n');
         var menu = MenuManager.instance;
         if (menu != null && menu.currentMenuPage != null)
         {
             sb.Append("Menu page: ").Append(menu.currentMenuPage.menuPageIndex).Append('\n');
             foreach (var row in menu.currentMenuPage.GetComponentsInChildren<MenuBigButton>(false))
-                sb.Append("  row '").Append(row.buttonTitle).Append("' [").Append(row.buttonName).Append("] ").Append(row.state).Append('\n');
+                sb.Append("  row '").Append(row.buttonTitle).Append("' [").Append(row.buttonName).Append("] ").Append(row.state)
+                  .Append(row.menuButton != null && row.menuButton.hovering ? " hover" : "").Append('\n');
         }
         var console = DebugConsoleUI.instance;
         if (console != null && console.responseText.Length > 0) sb.Append("Console: ").Append(console.responseText).Append('\n');

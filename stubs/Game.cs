@@ -1595,6 +1595,14 @@ public class MenuManager : MonoBehaviour
         if (page == MenuPageIndex.Settings) go.AddComponent<MenuPageSettingsControls>();
     }
 
+    /// <summary>Stand-in only: the game's language setting: selects one of its locales (or a new one with that code).</summary>
+    public void LanguageSet(string code) // stand-in only
+    {
+        var locales = UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales?.Locales;
+        UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale = locales?.FirstOrDefault(l => l.Identifier.Code == code)
+            ?? new UnityEngine.Localization.Locale { Identifier = new UnityEngine.Localization.LocaleIdentifier(code) };
+    }
+
     /// <summary>Stand-in only: closes the open page.</summary>
     public void PageCloseAll() // stand-in only
     {
