@@ -24,13 +24,20 @@ public sealed class StartRun
         return int.Parse(line.Trim().Split(' ')[0]);
     }
 
-    public static StartRun Go(string script, string args = "host --players 3", string cfg = null)
+    /// <param name="files">Files put in the sandbox before the start, by path inside it (a null text makes a folder).</param>
+    public static StartRun Go(string script, string args = "host --players 3", string cfg = null, params (string Path, string Text)[] files)
     {
         var run = new StartRun { Sandbox = Path.Combine(Path.GetTempPath(), "lanvivan-" + Guid.NewGuid().ToString("N")) };
         if (cfg != null)
         {
             Directory.CreateDirectory(Path.Combine(run.Sandbox, "config"));
             File.WriteAllText(Path.Combine(run.Sandbox, "config", "com.solo.repo.lanvivan.cfg"), cfg);
+        }
+        foreach (var (path, text) in files)
+        {
+            string full = Path.Combine(run.Sandbox, path);
+            Directory.CreateDirectory(text == null ? full : Path.GetDirectoryName(full)!);
+            if (text != null) File.WriteAllText(full, text);
         }
         var psi = new ProcessStartInfo("dotnet")
         {
