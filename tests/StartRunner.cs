@@ -44,7 +44,8 @@ public sealed class StartRun
 
     /// <summary>Runs one start to its end. Without --port in args it gets a free one, so parallel
     /// hosts don't share the room server's port.</summary>
-    public static StartRun Go(string script, string args = "host --players 3", string cfg = null)
+    /// <param name="files">Files put in the sandbox before the start, by path inside it (a null text makes a folder).</param>
+    public static StartRun Go(string script, string args = "host --players 3", string cfg = null, params (string Path, string Text)[] files)
     {
         if (!args.Contains("--port")) args += " --port " + FreePort();
         var run = new StartRun { Sandbox = Path.Combine(Path.GetTempPath(), "lanvivan-" + Guid.NewGuid().ToString("N")) };
@@ -52,6 +53,12 @@ public sealed class StartRun
         {
             Directory.CreateDirectory(Path.Combine(run.Sandbox, "config"));
             File.WriteAllText(Path.Combine(run.Sandbox, "config", "com.solo.repo.lanvivan.cfg"), cfg);
+        }
+        foreach (var (path, text) in files)
+        {
+            string full = Path.Combine(run.Sandbox, path);
+            Directory.CreateDirectory(text == null ? full : Path.GetDirectoryName(full)!);
+            if (text != null) File.WriteAllText(full, text);
         }
         var psi = new ProcessStartInfo("dotnet")
         {
