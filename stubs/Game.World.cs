@@ -112,6 +112,12 @@ public static class GameStandIn // stand-in only
         if (PhotonNetwork.InRoom)
             sb.Append("Room: ").Append(PhotonNetwork.CurrentRoom.Name).Append("  master: actor ").Append(PhotonNetwork.CurrentRoom.MasterClientId)
               .Append("  players: ").Append(PhotonNetwork.CurrentRoom.PlayerCount).Append('/').Append(PhotonNetwork.CurrentRoom.MaxPlayers).Append('\n');
+        if (PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.CustomProperties.Count > 0)
+            sb.Append("Room properties: ").Append(string.Join("  ", PhotonNetwork.CurrentRoom.CustomProperties.Select(kv => kv.Key + "=" + kv.Value))).Append('\n');
+        sb.Append("Engine: run in background ").Append(Application.runInBackground ? "on" : "off")
+          .Append("  sleep ").Append(Physics.sleepThreshold.ToString("0.###")).Append("  max delta ").Append(Time.maximumDeltaTime.ToString("0.###"))
+          .Append("  fixed ").Append(Time.fixedDeltaTime.ToString("0.###")).Append("  solver ").Append(Physics.defaultSolverIterations).Append('/').Append(Physics.defaultSolverVelocityIterations)
+          .Append("  bodies asleep ").Append(Object.FindObjectsOfType<Rigidbody>().Count(r => r.IsSleeping())).Append('\n');
 
         var players = SemiFunc.PlayerGetAll();
         sb.Append("Players (").Append(players.Count).Append("):\n");
@@ -141,6 +147,10 @@ public static class GameStandIn // stand-in only
                   .Append("  torch ").Append(FlashlightController.Instance?.spotlight?.color.ToString() ?? "-")
                   .Append("  wings ").Append(wing != null && wing.transformWings != null && wing.transformWings.gameObject.activeSelf ? "shown" : "hidden")
                   .Append("  sent rotation ").Append(p.sentRotation.eulerAngles).Append('\n');
+            if (pcon != null && p.physGrabber != null)   // what the per-level loops and the camera aim came to
+                sb.Append("    aim yaw ").Append(Object.FindObjectsOfType<CameraAim>().FirstOrDefault()?.aimYaw.ToString("0.0") ?? "-")
+                  .Append("  climb strength ").Append(p.physGrabber.climbStrength.ToString("0.#"))
+                  .Append("  head recharge ").Append(Object.FindObjectsOfType<SpectateCamera>().FirstOrDefault()?.headEnergyRecharge.ToString("0.##") ?? "-").Append('\n');
         }
 
         var enemies = Object.FindObjectsOfType<EnemyParent>();
@@ -182,6 +192,7 @@ public static class GameStandIn // stand-in only
         foreach (var machine in Object.FindObjectsOfType<CosmeticShopMachine>())
             sb.Append("Cosmetic machine: next token in ").Append(machine.stateTimer.ToString("0.0")).Append(" s, ").Append(machine.dispensed).Append(" given\n");
         if (Arena.instance != null) sb.Append("Arena: ").Append(Arena.instance.currentState).Append('\n');
+        foreach (var map in Object.FindObjectsOfType<MapToolController>()) sb.Append("Map tool: up ").Append(map.framesOpen).Append(" frame(s)\n");
 
         var items = Object.FindObjectsOfType<ItemAttributes>().Where(a => a.GetComponent<PhysGrabCart>() == null).ToArray();
         sb.Append("Items (").Append(items.Length).Append("):\n");
@@ -229,6 +240,16 @@ public static class GameStandIn // stand-in only
         if (avatar.tumble != null) Object.Destroy(avatar.tumble.gameObject);
         if (avatar.playerDeathHead != null) Object.Destroy(avatar.playerDeathHead.gameObject);
         Object.Destroy(avatar.gameObject);
+    }
+
+    /// <summary>A player without a process joins the room (the next actor number) and gets an avatar.</summary>
+    internal static void AddLatePlayer(string nick)
+    {
+        var room = PhotonNetwork.CurrentRoom;
+        int actor = room.Players.Keys.DefaultIfEmpty(0).Max() + 1;
+        room.AddPlayer(new Player(actor, nick, false));
+        CreateAvatar(actor, nick, false);
+        Log(nick + " joined (actor " + actor + ").");
     }
 
     /// <summary>The orb a killed enemy leaves: a room object in a networked game.</summary>

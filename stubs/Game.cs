@@ -97,6 +97,9 @@ public class NetworkManager : MonoBehaviour
         if (avatar != null) GameStandIn.RemoveAvatar(avatar);
     }
 
+    /// <summary>Stand-in only: a player without a process joins the room mid-run and spawns.</summary>
+    public void PlayerJoin(string nickName) { GameStandIn.AddLatePlayer(nickName); } // stand-in only
+
     /// <summary>The host is gone: the game leaves the room for the main menu.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnMasterClientSwitched(Player _newMasterClient)
@@ -615,6 +618,14 @@ public class PlayerAvatar : MonoBehaviour
         if (playerHealth != null) playerHealth.health = Mathf.Max(1, playerHealth.health);
         SpawnRPC(at + Vector3.up * 0.5f, transform.rotation, false, default);
         GameStandIn.Log(playerName + " revived" + (_revivedByTruck ? " by the truck." : "."));
+    }
+
+    /// <summary>Stand-in only: the avatar's links to its parts are gone, as in the game before it has
+    /// spawned them (the room check, and its tumble wings' tumble and grab object).</summary>
+    public void Unlink() // stand-in only
+    {
+        RoomVolumeCheck = null;
+        foreach (var wings in GetComponentsInChildren<ItemUpgradePlayerTumbleWingsLogic>(true)) { wings.playerTumble = null; wings.physGrabObject = null; }
     }
 
     /// <summary>Writes the pose the other players see (the local one's from its controller).</summary>
@@ -1507,9 +1518,10 @@ public class SpectateCamera : MonoBehaviour
 public class MapToolController : MonoBehaviour
 {
     internal bool mapOpen;
+    internal int framesOpen; // stand-in only: frames the map was up, for the world dump
     /// <summary>Holding Tab holds the map up.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { var kb = Keyboard.current; mapOpen = kb != null && kb[Key.Tab].isPressed; }
+    public void Update() { var kb = Keyboard.current; mapOpen = kb != null && kb[Key.Tab].isPressed; if (mapOpen) framesOpen++; }
 }
 
 public class CurrencyUI : MonoBehaviour

@@ -291,6 +291,8 @@ namespace Photon.Pun
             if (targetPlayer == null) { Console.WriteLine($"[Error  : Photon] RPC '{methodName}' to a null player"); return; }
             if (targetPlayer.IsLocal) Execute(methodName, parameters, PhotonNetwork.LocalPlayer);
             else if (PhotonNetwork.InRoom) PhotonNetwork.SendTo(targetPlayer.ActorNumber, PhotonNetwork.RpcEvent(ViewID, methodName, parameters));
+            if (!targetPlayer.IsLocal && PhotonNetwork.Transport == null) // stand-in only: nobody runs that player's game here
+                Console.WriteLine($"[Photon] RPC {methodName} to actor {targetPlayer.ActorNumber} (no process there): {string.Join(", ", parameters ?? new object[0])}");
         }
 
         /// <summary>Invokes the named method (any visibility) on every component of
