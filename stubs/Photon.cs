@@ -291,7 +291,7 @@ namespace Photon.Pun
             if (targetPlayer == null) { Console.WriteLine($"[Error  : Photon] RPC '{methodName}' to a null player"); return; }
             if (targetPlayer.IsLocal) Execute(methodName, parameters, PhotonNetwork.LocalPlayer);
             else if (PhotonNetwork.InRoom) PhotonNetwork.SendTo(targetPlayer.ActorNumber, PhotonNetwork.RpcEvent(ViewID, methodName, parameters));
-            if (!targetPlayer.IsLocal && PhotonNetwork.Transport == null) // stand-in only: nobody runs that player's game here
+            if (!targetPlayer.IsLocal && !PhotonNetwork.HasProcess(targetPlayer.ActorNumber)) // stand-in only: nobody runs that player's game here
                 Console.WriteLine($"[Photon] RPC {methodName} to actor {targetPlayer.ActorNumber} (no process there): {string.Join(", ", parameters ?? new object[0])}");
         }
 
@@ -611,6 +611,9 @@ namespace Photon.Pun
 
         /// <summary>To one actor: delivered here if it is the local player, handed to Transport if it
         /// is another player in the room, dropped otherwise.</summary>
+        /// <summary>Stand-in only: whether a process (a start with its own plug-in) plays that actor; the room server sets it.</summary>
+        public static Func<int, bool> HasProcess = actor => false; // stand-in only
+
         internal static void SendTo(int actor, EventData e)
         {
             var room = CurrentRoom;
@@ -618,7 +621,7 @@ namespace Photon.Pun
             if (LocalPlayer != null && actor == LocalPlayer.ActorNumber) { Deliver(e); return; }
             if (room.Players.ContainsKey(actor))
             {
-                if (Transport != null) Transport(actor, e);
+                if (HasProcess(actor)) Transport(actor, e);
                 else if (e.Code < RpcCode) Console.WriteLine($"[Photon] event {e.Code} to actor {actor} (no process there): {Show(e.CustomData)}"); // stand-in only
             }
         }

@@ -55,6 +55,7 @@ namespace Photon.Pun
             catch (SocketException ex) { Console.WriteLine($"[Warning: Photon] Can't serve the room on 127.0.0.1:{port}: {ex.Message}"); return false; }
             hosting = true;
             PhotonNetwork.Transport = (actor, e) => links.FirstOrDefault(l => l.Actor == actor)?.Send(Event, actor, e);
+            PhotonNetwork.HasProcess = actor => links.Any(l => l.Actor == actor);
             Background(() => { while (true) Start(new Link { Tcp = listener.AcceptTcpClient() }); });
             Console.WriteLine($"[Info   : Photon] Serving room '{PhotonNetwork.CurrentRoom.Name}' on 127.0.0.1:{port}.");
             return true;
@@ -93,6 +94,7 @@ namespace Photon.Pun
                     room.MasterClientId = (int)d[2];
                     PhotonNetwork.JoinRoom(room, new Player(m.Actor, nick, true));
                     PhotonNetwork.Transport = (actor, e) => link.Send(Event, actor, e);
+                    PhotonNetwork.HasProcess = actor => true;   // the host knows; it drops what no process takes
                     Console.WriteLine($"[Info   : Photon] Joined room '{room.Name}' on 127.0.0.1:{port} as actor {m.Actor}; in the room: "
                         + string.Join(", ", room.Players.Values.Where(p => !p.IsLocal).Select(p => $"{p.NickName} (actor {p.ActorNumber}{(p.IsMasterClient ? ", master" : "")})")) + ".");
                     return true;
