@@ -14,29 +14,16 @@ public class GamesTests
     private static readonly Lazy<(string[] Quick, string[] Tab, string[] Party)> P = new(() =>
     {
         var quick = StartRun.Go("key Backquote\nmenu").Output.Split('\n');
-        string open = $"key Backquote\nclick {Num(quick, "Games")}\n";
+        string open = $"key Backquote\nclick {StartRun.Num(quick, "Games")}\n";
         var tab = StartRun.Go(open + "menu", Mods).Output.Split('\n');
-        var party = StartRun.Go(open + $"click {Num(tab, "Party games: OFF")}\nframes 1\nmenu", Mods).Output.Split('\n');
+        var party = StartRun.Go(open + $"click {StartRun.Num(tab, "Party games: OFF")}\nframes 1\nmenu", Mods).Output.Split('\n');
         return (quick, tab, party);
     });
 
-    private static int Num(IEnumerable<string> lines, string text, string after = null)
-    {
-        bool on = after == null;
-        foreach (string l in lines)
-        {
-            var m = Regex.Match(l, @"^\s*(\d+) \w+  (.*?)\s*$");
-            if (!m.Success) continue;
-            if (on && m.Groups[2].Value == text) return int.Parse(m.Groups[1].Value);
-            on |= m.Groups[2].Value == after;
-        }
-        throw new InvalidOperationException("no control " + text);
-    }
-
     /// <summary>A control of the Games tab (the first with this text after the heading `after`).</summary>
-    private static int C(string text, string after = "Arena mini-games") => Num(P.Value.Tab, text, after);
+    private static int C(string text, string after = "Arena mini-games") => StartRun.Num(P.Value.Tab, text, after);
 
-    private static string Open => $"key Backquote\nclick {Num(P.Value.Quick, "Games")}\n";
+    private static string Open => $"key Backquote\nclick {StartRun.Num(P.Value.Quick, "Games")}\n";
 
     private static string Play(string game) => Open + $"click {C(game)}\nframes 5\n";
 
@@ -138,8 +125,8 @@ public class GamesTests
     [Fact]
     public void PartyGames_SettingsAndRoundsReachSoloSeek_PowersOffForTheRound()
     {
-        int Q(string text, string after = "Party games") => Num(P.Value.Party, text, after);
-        var run = StartRun.Go($"key F9\n{Open}click {Num(P.Value.Tab, "Party games: OFF")}\nframes 1\nclick {Q("Caught: out for the round")}\n"
+        int Q(string text, string after = "Party games") => StartRun.Num(P.Value.Party, text, after);
+        var run = StartRun.Go($"key F9\n{Open}click {StartRun.Num(P.Value.Tab, "Party games: OFF")}\nframes 1\nclick {Q("Caught: out for the round")}\n"
             + $"click {Q("Player 2", "Hunters")}\nclick {Q("+", "Random draw")}\nclick {Q("Tag")}\nframes 2\nclick {Q("Start round")}\nframes 40\nmenu\n===\n"
             + $"click {Q("Start round")}\nframes 40", Mods);
         string[] h = run.Output.Split("===");
@@ -158,7 +145,7 @@ public class GamesTests
     [Fact]
     public void ArenaGame_PowersClearedOnTheWayIn_RestoredOnTheWayOut()
     {
-        var run = StartRun.Go($"key Backquote\nkey F9\nkey F7\nclick {Num(P.Value.Quick, "Godmode all")}\nkey Backquote\n"
+        var run = StartRun.Go($"key Backquote\nkey F9\nkey F7\nclick {StartRun.Num(P.Value.Quick, "Godmode all")}\nkey Backquote\n"
             + Play("Arena") + "frames 30\nworld\n===\n" + $"click {C("Arena")}\nframes 30\nworld");
         string[] h = run.Output.Split("===");
         var cleared = Regex.Match(h[0], @"Cleared (\d+) power\(s\)/restriction\(s\): an arena game is starting\.");

@@ -12,27 +12,14 @@ public class ItemsTests
     // "===" (an unknown command to the start) marks a point in the log.
     private static readonly Lazy<(int Round, string[] Menu, string World, string Killed)> P = new(() =>
     {
-        int round = Num(StartRun.Go("key Backquote\nmenu").Output.Split('\n'), "Round");
+        int round = StartRun.Num(StartRun.Go("key Backquote\nmenu").Output.Split('\n'), "Round");
         var o = StartRun.Go($"key Backquote\nclick {round}\nmenu\nworld\n===\ngame EnemyHealth 0 Hurt 100 0,0,0\nframes 2\nworld").Output;
         int k = o.IndexOf("===", StringComparison.Ordinal);
         return (round, o.Substring(0, k).Split('\n'), o.Substring(0, k), o.Substring(k));
     });
 
-    private static int Num(IEnumerable<string> lines, string text, string after = null)
-    {
-        bool on = after == null;
-        foreach (string l in lines)
-        {
-            var m = Regex.Match(l, @"^\s*(\d+) \w+  (.*?)\s*$");
-            if (!m.Success) continue;
-            if (on && m.Groups[2].Value == text) return int.Parse(m.Groups[1].Value);
-            on |= m.Groups[2].Value == after;
-        }
-        throw new InvalidOperationException("no control " + text);
-    }
-
     /// <summary>A control of the Round tab, by its text (the first after the heading `after`).</summary>
-    private static int C(string text, string after = null) => Num(P.Value.Menu, text, after);
+    private static int C(string text, string after = null) => StartRun.Num(P.Value.Menu, text, after);
 
     private static string Open => $"key Backquote\nclick {P.Value.Round}\n";
 

@@ -32,6 +32,20 @@ public sealed class StartRun
         return int.Parse(line.Trim().Split(' ')[0]);
     }
 
+    /// <summary>The number of the control captioned exactly `text` in a listing (the first after the one captioned `after`).</summary>
+    public static int Num(IEnumerable<string> lines, string text, string after = null)
+    {
+        bool on = after == null;
+        foreach (string l in lines)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(l, @"^\s*(\d+) \w+  (.*?)\s*$");
+            if (!m.Success) continue;
+            if (on && m.Groups[2].Value == text) return int.Parse(m.Groups[1].Value);
+            on |= m.Groups[2].Value == after;
+        }
+        throw new InvalidOperationException("no control " + text);
+    }
+
     /// <summary>A TCP port free right now on 127.0.0.1 (for a start's --port).</summary>
     public static int FreePort()
     {
