@@ -281,14 +281,8 @@ public static class GameStandIn // stand-in only
     }
 
     /// <summary>A player without a process joins the room (the next actor number) and gets an avatar.</summary>
-    internal static void AddLatePlayer(string nick)
-    {
-        var room = PhotonNetwork.CurrentRoom;
-        int actor = room.Players.Keys.DefaultIfEmpty(0).Max() + 1;
-        room.AddPlayer(new Player(actor, nick, false));
-        CreateAvatar(actor, nick, false);
-        Log(nick + " joined (actor " + actor + ").");
-    }
+    internal static void AddLatePlayer(string nick) =>
+        PlayerJoined(new Player(PhotonNetwork.CurrentRoom.Players.Keys.DefaultIfEmpty(0).Max() + 1, nick, false));
 
     /// <summary>The orb a killed enemy leaves: a room object in a networked game.</summary>
     internal static void SpawnOrb(EnemyParent.Difficulty tier, Vector3 at)
