@@ -71,8 +71,9 @@ namespace LanviVan
             if (DevActions.LevelChangeBusy()) return;
             // Recorded before the change, so the run keeps its place.
             rm.previousRunLevel = rm.levelCurrent;                   // so "go back" still works
+            string pick = Chosen;   // a one-off pick is cleared inside ChangeLevel
             rm.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
-            DevActions.NotifyF(string.IsNullOrEmpty(Chosen) ? "Another map, same point in the run…" : "{0}, same point in the run…", Chosen);
+            DevActions.NotifyF(string.IsNullOrEmpty(pick) ? "Another map, same point in the run…" : "{0}, same point in the run…", pick);
         }
 
         // A change to a run level, or a normal change away from the lobby, lands on a level.
