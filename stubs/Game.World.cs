@@ -173,6 +173,9 @@ public static class GameStandIn // stand-in only
               .Append(e.Spawned ? "  spawned" : "  despawned (back in " + e.DespawnedTimer.ToString("0") + " s)")
               .Append("  at ").Append(e.transform.position).Append('\n');
         }
+        if (EnemyDirector.instance is EnemyDirector ed)
+            sb.Append("Director: respawn time x").Append(ed.despawnedTimeMultiplier.ToString("0.00")).Append("  decrease x")
+              .Append(ed.despawnedDecreaseMultiplier.ToString("0.00")).Append("  next decrease in ").Append(ed.despawnedDecreaseTimer.ToString("0")).Append(" s\n");
 
         var valuables = Object.FindObjectsOfType<ValuableObject>();
         sb.Append("Valuables (").Append(valuables.Length).Append(", $").Append(valuables.Sum(v => v.dollarValueCurrent).ToString("0")).Append("):\n");

@@ -75,10 +75,15 @@ public class GameManager : MonoBehaviour
 
 public class GameDirector : MonoBehaviour
 {
-    public enum gameState { Main }
+    public enum gameState { Main, Start }
     public static GameDirector instance;
     public gameState currentState = gameState.Main;
+    internal float startTimer; // stand-in only
     void Awake() { instance = this; }
+
+    /// <summary>A level that has just loaded starts (the truck's intro) for a moment before play.</summary>
+    internal void LevelStarted() { currentState = gameState.Start; startTimer = 0.5f; } // stand-in only
+    void Update() { if (currentState == gameState.Start && (startTimer -= Time.deltaTime) <= 0f) currentState = gameState.Main; }
 }
 
 public class NetworkManager : MonoBehaviour
@@ -311,6 +316,7 @@ public class RunManager : MonoBehaviour
         if (!restarting) return;
         GameStandIn.GenerateLevel(levelCurrent);
         restarting = false;
+        if (GameDirector.instance != null) GameDirector.instance.LevelStarted();
     }
 }
 
