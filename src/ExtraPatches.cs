@@ -144,9 +144,9 @@ namespace LanviVan
         static void Body(ItemBattery __instance)
         {
             // 100 counts as full, so a full battery is never written.
-            if (!HostGate.Active || __instance == null || __instance.batteryLife >= 100f) return;
+            if (__instance == null || __instance.batteryLife >= 100f) return;
             var attr = __instance.GetComponent<ItemAttributes>();
-            bool isBoomstick = Plugin.BoomstickNoEnergy.Value
+            bool isBoomstick = HostGate.Active && Plugin.BoomstickNoEnergy.Value
                 && attr != null
                 && !string.IsNullOrEmpty(Plugin.GunDisplayName.Value)
                 && (Plugin.GunDisplayName.Value.Equals(attr.instanceName, System.StringComparison.OrdinalIgnoreCase)
