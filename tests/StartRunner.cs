@@ -104,11 +104,17 @@ public sealed class StartRun
     /// A script line starting with '@', done by the runner once the start has run the lines before:
     /// `@click TEXT` clicks the first control captioned TEXT in the listing just made; `@type TEXT|VALUE`
     /// types VALUE into the first text field after it; `@append FILE|LINE` appends LINE ("\t" a tab)
-    /// to a file in the sandbox, as another program would.
+    /// to a file in the sandbox, as another program would; `@wait FILE` waits (up to 60 s) until FILE exists,
+    /// so that another start's `@append` of it (an absolute path) paces this one.
     /// </summary>
     string At(string line, string[] output)
     {
         string[] w = line.Substring(1).Split(' ', 2), arg = w[1].Split('|', 2);
+        if (w[0] == "wait")
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(60); !File.Exists(arg[0]) && DateTime.UtcNow < until;) Thread.Sleep(20);
+            return null;
+        }
         if (w[0] == "append")
         {
             File.AppendAllText(Path.Combine(Sandbox, arg[0]), arg[1].Replace("\\t", "\t") + "\n");
