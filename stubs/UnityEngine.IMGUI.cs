@@ -3,6 +3,7 @@
 // GUIStandIn.BeginPass and EndPass, called by StandIn.Frame) records its controls in order (kind,
 // text, value); GUIStandIn (stand-in only) lists the last pass and feeds a click, typed text or a
 // slider value to control N of the next pass. A light layout keeps rects plausible for GetLastRect.
+// GUIStandIn.Drag makes the next passes mouse passes (MouseDown, MouseDrag, MouseUp) on control N.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,21 +12,23 @@ using System.Text.RegularExpressions;
 namespace UnityEngine
 {
     // Numbers as in Unity, so a default (0) style is not Bold and not centred.
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, Repaint = 7 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, Repaint = 7, Used = 12 }
     public enum FilterMode { Bilinear = 1 }
     public enum FontStyle { Bold = 1 }
     public enum TextAnchor { UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4 }
     public enum TextureFormat { ARGB32 = 5 }
     public enum TextureWrapMode { Clamp = 1 }
 
-    /// <summary>The one event of every pass: a Repaint (one OnGUI call per pass here).</summary>
+    /// <summary>The one event of every pass (one OnGUI call per pass here): a Repaint, or a mouse event
+    /// from GUIStandIn.Drag; inside a window function mousePosition is window-local, as in Unity.</summary>
     public sealed class Event
     {
         public static Event current { get; } = new Event();
-        public EventType type => EventType.Repaint;
+        internal EventType Type = EventType.Repaint;
+        public EventType type => Type;
         public Vector2 mousePosition { get; set; }
-        // Nothing else looks at events here, so marking it used changes nothing.
-        public void Use() { }
+        /// <summary>As in Unity, a used event reads as Used, so later controls (GUI.DragWindow) leave it.</summary>
+        public void Use() { if (Type != EventType.Repaint) Type = EventType.Used; }
     }
 
     public sealed class Font : Object { }
@@ -255,14 +258,15 @@ namespace UnityEngine
 
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        // Windows do not move here.
-        public static void DragWindow(Rect position) { }
+        /// <summary>As in Unity: a MouseDown inside position (window-local) takes the window, a MouseDrag
+        /// moves it with the mouse (GUILayout.Window returns the moved rect on the next pass), MouseUp lets go.</summary>
+        public static void DragWindow(Rect position) => GUILayout.DragWindow(position);
 
         public static void Label(Rect position, string text, GUIStyle style)
-            => GUIStandIn.Record("Label", text, "");
+            => GUIStandIn.Record("Label", text, "", position);
 
         public static void Box(Rect position, string text, GUIStyle style)
-            => GUIStandIn.Record("Box", text, "");
+            => GUIStandIn.Record("Box", text, "", position);
     }
 
     public sealed class GUILayoutOption
@@ -307,6 +311,7 @@ namespace UnityEngine
             if (g.Horizontal) { r = new Rect(g.X + g.W, g.Y, w, h); g.W += w; g.H = Math.Max(g.H, h); }
             else { r = new Rect(g.X, g.Y + g.H, w, h); g.H += h; g.W = Math.Max(g.W, w); }
             LastRect = r;
+            GUIStandIn.Placed(r);
             return r;
         }
 
@@ -435,12 +440,37 @@ namespace UnityEngine
         /// that placed it has returned (RunWindows, at the end of the pass), under the skin it was placed with.</summary>
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
         {
-            GUIStandIn.Record("Window", text, "");
+            // A window dragged on the last pass comes back moved (once; the caller keeps it or not).
+            if (_moved.Remove(id, out var to)) { screenRect.x = to.x; screenRect.y = to.y; }
+            // Its recorded rect is its title bar, where a drag takes it.
+            GUIStandIn.Record("Window", text, "", new Rect(screenRect.x, screenRect.y, screenRect.width, GUI.skin.window?.padding?.top ?? 0));
             _windows.Add((id, func, GUI.skin));
+            _rects[id] = screenRect;
             return screenRect;
         }
 
         private static readonly List<(int Id, GUI.WindowFunction Func, GUISkin Skin)> _windows = new List<(int, GUI.WindowFunction, GUISkin)>();
+        private static readonly Dictionary<int, Rect> _rects = new Dictionary<int, Rect>(), _moved = new Dictionary<int, Rect>();
+        private static int _window = -1, _dragged = -1;  // the window whose function runs; the one held by a drag
+        private static Vector2 _dragFrom, _dragStart;    // the mouse (screen) and that window's place at the MouseDown
+
+        internal static void DragWindow(Rect position)
+        {
+            var ev = Event.current;
+            if (_window < 0) return;
+            Vector2 screen = GUIStandIn.Mouse;
+            if (ev.type == EventType.MouseDown && position.Contains(ev.mousePosition))
+            {
+                _dragged = _window; _dragFrom = screen; _dragStart = new Vector2(_rects[_window].x, _rects[_window].y);
+                ev.Use();
+            }
+            else if (ev.type == EventType.MouseDrag && _dragged == _window)
+            {
+                _moved[_window] = new Rect(_dragStart.x + screen.x - _dragFrom.x, _dragStart.y + screen.y - _dragFrom.y, 0f, 0f);
+                ev.Use();
+            }
+            else if (ev.type == EventType.MouseUp && _dragged == _window) { _dragged = -1; ev.Use(); }
+        }
 
         // Calls the functions of the windows placed in this pass (window-local layout); a throw is printed.
         internal static void RunWindows()
@@ -453,9 +483,18 @@ namespace UnityEngine
                 GUI.skin = w.Skin;
                 var pad = GUI.skin.window?.padding ?? new RectOffset(0, 0, 0, 0);
                 _groups = NewStack(pad.left, pad.top);
+                // Window-local: controls' rects and the mouse are relative to the window's corner.
+                var at = _rects[w.Id];
+                _window = w.Id;
+                GUIStandIn.Origin = new Vector2(at.x, at.y);
+                Event.current.mousePosition = new Vector2(GUIStandIn.Mouse.x - at.x, GUIStandIn.Mouse.y - at.y);
                 try { w.Func?.Invoke(w.Id); }
                 catch (Exception e) { StandIn.Report(e); }
-                finally { GUI.skin = outerSkin; ResetLayout(); }
+                finally
+                {
+                    GUI.skin = outerSkin; ResetLayout();
+                    _window = -1; GUIStandIn.Origin = default; Event.current.mousePosition = GUIStandIn.Mouse;
+                }
             }
         }
 
@@ -480,6 +519,8 @@ namespace UnityEngine
         public string Text { get; }
         /// <summary>TextField: its text; Slider: its value; otherwise empty.</summary>
         public string Value { get; }
+        /// <summary>Where it was placed, in screen pixels (a Window: its title bar).</summary>
+        internal Rect? Rect;
 
         public override string ToString()
         {
@@ -500,6 +541,9 @@ namespace UnityEngine
         private static List<GUIControl> _last = new List<GUIControl>();
         private static Dictionary<int, Input> _queued = new Dictionary<int, Input>();
         private static Dictionary<int, Input> _active = new Dictionary<int, Input>();
+        // The mouse events (screen position) of a drag, one for each coming pass.
+        private static readonly Queue<(EventType Type, Vector2 At)> _mouse = new Queue<(EventType, Vector2)>();
+        internal static Vector2 Mouse, Origin;  // this pass's mouse (screen); the corner of the window being drawn
 
         /// <summary>The controls of the last finished pass, in drawing order.</summary>
         public static IReadOnlyList<GUIControl> LastPass => _last;
@@ -510,6 +554,9 @@ namespace UnityEngine
             _current = new List<GUIControl>();
             _active = _queued;
             _queued = new Dictionary<int, Input>();
+            var ev = _mouse.Count > 0 ? _mouse.Dequeue() : (EventType.Repaint, Mouse);
+            Event.current.Type = ev.Item1;
+            Event.current.mousePosition = Mouse = ev.Item2;
             GUILayout.ResetLayout();
             GUI.skin = null;
             GUI.matrix = Matrix4x4.identity;
@@ -519,7 +566,8 @@ namespace UnityEngine
         public static void EndPass()
         {
             GUILayout.RunWindows();
-            _last = _current;
+            // The listing stays the last Repaint's, what the screen shows.
+            if (Event.current.Type == EventType.Repaint) _last = _current;
             _current = new List<GUIControl>();
             _active = new Dictionary<int, Input>();
             GUILayout.ResetLayout();
@@ -534,20 +582,39 @@ namespace UnityEngine
         /// <summary>Slider N of the next pass returns this value (kept in its range).</summary>
         public static void Slide(int n, float value) => _queued[n] = new Input { Kind = "Slider", Number = value };
 
+        /// <summary>The next three passes are a drag of control N of the last pass: MouseDown at its centre
+        /// (a Window: on its title bar), MouseDrag moved by (dx, dy), MouseUp there.</summary>
+        public static void Drag(int n, float dx, float dy)
+        {
+            if (n < 0 || n >= _last.Count || !(_last[n].Rect is Rect r)) return;
+            var at = new Vector2(r.x + r.width / 2f, r.y + r.height / 2f);
+            var to = new Vector2(at.x + dx, at.y + dy);
+            _mouse.Enqueue((EventType.MouseDown, at));
+            _mouse.Enqueue((EventType.MouseDrag, to));
+            _mouse.Enqueue((EventType.MouseUp, to));
+        }
+
         /// <summary>The last pass as numbered lines, e.g. "  12 Button  Heal all".</summary>
         public static string Format() => string.Join("\n", _last);
 
         internal static string F(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
+
+        // A layout control's rect, given once it is placed (window-local inside a window).
+        internal static void Placed(Rect r)
+        {
+            if (_current.Count > 0 && _current[_current.Count - 1].Rect == null)
+                _current[_current.Count - 1].Rect = new Rect(r.x + Origin.x, r.y + Origin.y, r.width, r.height);
+        }
 
         // The input queued for the control about to be recorded, if it is of this kind.
         internal static Input? Peek(string kind)
             => _active.TryGetValue(_current.Count, out var i) && i.Kind == kind ? i : (Input?)null;
 
         /// <summary>Adds the control; true if an input of its kind was queued for it (now used up).</summary>
-        internal static bool Record(string kind, string text, string value)
+        internal static bool Record(string kind, string text, string value, Rect? rect = null)
         {
             int index = _current.Count;
-            _current.Add(new GUIControl(index, kind, text, value));
+            _current.Add(new GUIControl(index, kind, text, value) { Rect = rect is Rect p ? new Rect(p.x + Origin.x, p.y + Origin.y, p.width, p.height) : (Rect?)null });
             if (_active.TryGetValue(index, out var i) && i.Kind == kind)
             {
                 _active.Remove(index);

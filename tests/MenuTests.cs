@@ -217,4 +217,13 @@ public class MenuTests
         Assert.Contains("Cleared queued mod changes.", run.Output);
         Assert.False(File.Exists(Path.Combine(run.Sandbox, "config", "lanvivan_pending_mods.txt")));
     }
+
+    [Fact]
+    public void GripAndTitleDragResizeAndMoveTheMenu()
+    {
+        // 1400x950 at (24, 24): the grip's centre moves to 1182,832 window-local (size = mouse + 10); the title by (100, 50).
+        var run = Play("key Backquote", "drag [◢] -200 -100", "drag 0 100 50");
+        foreach (var (key, value) in new[] { ("Width", "1192"), ("Height", "842"), ("X", "124"), ("Y", "74") })
+            Assert.Equal(value, Cfg(run, "Menu", key));
+    }
 }
