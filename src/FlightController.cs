@@ -108,7 +108,7 @@ internal static class FlightController
     /// </summary>
     public static void ApplyMovement(PlayerController pc)
     {
-        if (!Plugin.Ready || (!Flying && !Noclip))
+        if (!Plugin.Ready || (!Flying && !Noclip) || !_applied)
             return;
         if (pc == null || pc.rb == null)
             return;

@@ -204,4 +204,15 @@ public class MeTests
         var run = StartRun.Go("game ItemEquippable 1 RequestEquip 2 1001\n" + keys, cfg: $"[Inventory]\nFourthSlot = {on.ToString().ToLower()}\n");
         Assert.Equal(swaps, run.Lines("Fourth slot swap").Length);
     }
+
+    [Fact]
+    public void FlyAndNoclipFromButtonsRestoreGravityAndColliders()
+    {
+        // A click lands in OnGUI, so the next physics step runs before Tick saves the gravity.
+        var w = Worlds(StartRun.Go($"{OpenMe}\nclick {C("Fly")}\nframes 3\nclick {C("Fly")}\nframes 3\nworld\n"
+            + $"click {C("Noclip  [F8]")}\nframes 3\nworld\nclick {C("Noclip  [F8]")}\nframes 3\nworld"));
+        Assert.Contains("gravity on 30  colliders off 0", Self(w[0]));
+        Assert.Matches(@"gravity off 0  colliders off [1-9]", Self(w[1]));
+        Assert.Contains("gravity on 30  colliders off 0", Self(w[2]));
+    }
 }
