@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly (R.E.P.O., global namespace): the managers, players,
+// Stand-in for the game's own assembly (global namespace): the managers, players,
 // enemies, valuables, extraction points, items and menu pieces the plug-in reads and patches.
 // Plain behaviour only: fields hold state, methods do what their call plainly does (Hurt lowers
 // health, ChangeLevel loads the next level, TesterUpgradeCommandRPC moves an upgrade...). The

@@ -1,4 +1,4 @@
-// Stand-in for GameTools, another BepInEx mod (Varek's F4 menu). Only what src/GameToolsBridge.cs
+// Stand-in for GameTools, another BepInEx mod. Only what src/GameToolsBridge.cs
 // reflects on: the plug-in registered as "modder.gametools" and its static Prohibit Others switch, which
 // GameTools, as the master client, writes to the room as GT_ProhibitOthers (so guests' copies turn off).
 using System;
