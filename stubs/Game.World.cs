@@ -268,7 +268,7 @@ public static class GameStandIn // stand-in only
         var spawns = Object.FindObjectsOfType<SpawnPoint>();
         var players = SemiFunc.PlayerGetAll();
         var at = spawns.Length > 0 ? spawns[(players.Count - 1) % spawns.Length].transform.position : Vector3.zero;
-        players[players.Count - 1].SpawnRPC(at, Quaternion.identity, true, default);
+        players[players.Count - 1].Spawn(at, Quaternion.identity);
         Log(player.NickName + " (actor " + player.ActorNumber + ") joined the room.");
     }
 
@@ -331,7 +331,8 @@ public static class GameStandIn // stand-in only
             var p = players[i];
             if (p.tumble != null && p.isTumbling) p.tumble.TumbleSet(false, false);
             var at = spawns.Length > 0 ? spawns[i % spawns.Length].transform.position : Vector3.zero;
-            p.SpawnRPC(at, Quaternion.identity, true, default);
+            p.spawned = false;   // the avatar of the new level, not spawned yet
+            p.Spawn(at, Quaternion.identity);
         }
         Log("Level '" + root.name + "' generated.");
     }

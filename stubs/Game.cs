@@ -591,6 +591,10 @@ public class PlayerAvatar : MonoBehaviour
         if (deadSet && playerDeathHead != null) transform.position = playerDeathHead.transform.position;
     }
 
+    /// <summary>The game's spawn of a player at a spot (the first since its avatar was made, or again).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Spawn(Vector3 position, Quaternion rotation) => SpawnRPC(position, rotation, !spawned, default);
+
     /// <summary>Places the player (both the avatar and, for the local one, the controller).</summary>
     public void SpawnRPC(Vector3 _position, Quaternion _rotation, bool _firstSpawn, PhotonMessageInfo _info)
     {

@@ -213,6 +213,24 @@ public class RulesTabTests
         }
     }
 
+    /// <summary>LateRepo (--mods) puts its hook around every player spawn: a join on the host, a level change on a
+    /// guest. With LateRepoHostOnly the guard keeps it to the host; the guest spawns without it.</summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void LateRepoHostOnlyKeepsTheSpawnHookToTheHost(bool hostOnly)
+    {
+        int port = StartRun.FreePort();
+        string cfg = $"[Compatibility]\nLateRepoHostOnly = {hostOnly.ToString().ToLowerInvariant()}\n";
+        var host = Task.Run(() => StartRun.Go("until Secure session with Guest\ngame NetworkManager 0 PlayerJoin Dave\nuntil Guest (actor 3) left the room",
+            $"host --players 2 --mods --port {port}", cfg));
+        var guest = StartRun.Go("until Secure channel\ngame RunManager 0 ChangeLevel false false Normal\nframes 5", $"guest --mods --port {port}", cfg);
+        Assert.DoesNotContain("until: no", host.Result.Output + guest.Output);
+        Assert.Contains("[LateRepo] SpawnHook spawns Player - Dave.", host.Result.Output);
+        Assert.Contains("[Game] Level 'Level - Shop' generated.", guest.Output);
+        Assert.Equal(!hostOnly, guest.Output.Contains("[LateRepo] SpawnHook spawns Player - Host."));
+    }
+
     [Fact]
     public void PhysicsTuningSetsAndRestoresTheGlobalsAndSleepsFarIdleBodies()
     {
