@@ -55,6 +55,8 @@ namespace LanviVan
         {
             Sumo = sumo;
             _endgame = false;
+            // Powers come off first, so the levels captured below hold no infinite-sprint grant.
+            if (Plugin.ClearPowersForGames.Value) PowersReset.ClearAll("an arena game is starting", forArena: true);
             // Levels are captured only on the first Begin. A second Begin while a loadout is held
             // keeps the original levels, so End restores those and not the earlier loadout's.
             if (_snapshot == null) _snapshot = Capture();
@@ -134,6 +136,8 @@ namespace LanviVan
             _arrived = false;
             // A loadout captured by an earlier Begin is dropped here without being restored.
             _snapshot = null;   // nothing to restore afterwards
+            // Powers come off before the loadout, whose levels the infinite-sprint grant would offset.
+            if (Plugin.ClearPowersForGames.Value) PowersReset.ClearAll("an arena game is starting", forArena: true);
             ApplyTargets(ParseTargets(spec));
             Plugin.Log.LogInfo("[LanviVan] Endgame " + (sumo ? "sumo" : "arena") + " loadout: " + spec);
         }

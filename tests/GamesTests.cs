@@ -157,6 +157,19 @@ public class GamesTests
         Assert.Contains("self: gravity off", h[1]);                  // flying again
     }
 
+    [Fact]
+    public void InfiniteSprint_TwoArenaTrips_LoadoutInsideOneGrantOutside()
+    {
+        string trip = $"frames 30\nworld\n===\nclick {C("Arena")}\nframes 30\nworld\n===\n";
+        var run = StartRun.Go(HelpTests.Open + "tap ▾ Player 2 > Infinite sprint\nframes 2\nkey Backquote\n"
+            + Play("Arena") + trip + $"click {C("Arena")}\n" + trip);
+        string[] h = run.Output.Split("===");
+        foreach (int i in new[] { 0, 2 })
+            Assert.EndsWith("upgrades: Health=3 TumbleClimb=1 TumbleWings=1 Strength=2 Throw=2 Range=2", Player(h[i], P2));
+        foreach (int i in new[] { 1, 3 })
+            Assert.EndsWith("upgrades: Stamina=500", Player(h[i], P2));
+    }
+
     [Theory]
     [InlineData("ClearPowersForGames = false", false, false)]
     [InlineData("RestorePowersAfterGames = false", true, false)]
