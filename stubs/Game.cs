@@ -284,16 +284,17 @@ public class RunManager : MonoBehaviour
 
     void Awake() { instance = this; multiplayerPool = PhotonNetwork.PrefabPool; }
 
-    /// <summary>Picks the next level and loads it on the next frame: the lobby menu for LobbyMenu,
-    /// else debugLevel when set, else the next in the run (lobby -> run level -> shop -> lobby;
-    /// a failed level goes to the arena, the arena to the lobby menu).</summary>
+    /// <summary>Picks the next level and loads it on the next frame: debugLevel when set (for LobbyMenu only
+    /// when it names another level than the one being left), else the lobby menu for LobbyMenu, else the
+    /// next in the run (lobby -> run level -> shop -> lobby; a failed level goes to the arena, the arena
+    /// to the lobby menu).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType)
     {
         bool wasRunLevel = levelCurrent != null && levels.Contains(levelCurrent);
         if (_completedLevel && wasRunLevel) levelsCompleted++;
         Level next;
-        if (_changeLevelType == ChangeLevelType.LobbyMenu) next = levelLobbyMenu;
+        if (_changeLevelType == ChangeLevelType.LobbyMenu) next = debugLevel != null && debugLevel != levelCurrent ? debugLevel : levelLobbyMenu;
         else if (debugLevel != null) next = debugLevel;
         else if (_changeLevelType == ChangeLevelType.RunLevel) next = NextRunLevel();
         else if (_levelFailed) next = levelArena.Count > 0 ? levelArena[0] : levelLobbyMenu;

@@ -112,6 +112,19 @@ public class GamesTests
         Assert.Equal(!held, run.Output.Contains("Arena is now GameOver."));
     }
 
+    [Theory]
+    [InlineData("Arena", "", "Level - Shop")]
+    [InlineData("Sumo", "ReturnTo = Lobby\nSumoExtraLives = 0", "Level - Lobby")]
+    public void MiniGame_LostByEveryone_EndsBackInTheRunWithUpgradesRestored(string game, string cfg, string level)
+    {
+        var run = StartRun.Go($"game PunManager 0 TesterUpgradeCommandRPC {P2} Health 5\n" + Play(game) + "game Arena 0 StateSet 3\nframes 10\n"
+            + KillAll + "frames 300\nworld", cfg: "[MiniGames]\n" + cfg);
+        string w = run.Output.Substring(run.Output.LastIndexOf("\nLevel: ") + 1);
+        Assert.Contains("Mini-game over — returning to " + level + ".", run.Output);
+        Assert.StartsWith($"Level: {level}  debugLevel: -", w);
+        Assert.EndsWith("upgrades: Health=5", Player(w, P2));
+    }
+
     [Fact]
     public void Stray_MovedBackInThreeTimes_ThenCountedOut()
     {
