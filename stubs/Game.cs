@@ -284,24 +284,24 @@ public class RunManager : MonoBehaviour
 
     void Awake() { instance = this; multiplayerPool = PhotonNetwork.PrefabPool; }
 
-    /// <summary>Picks the next level and loads it on the next frame: debugLevel when set (for LobbyMenu only
-    /// when it names another level than the one being left), else the lobby menu for LobbyMenu, else the
-    /// next in the run (lobby -> run level -> shop -> lobby; a failed level goes to the arena, the arena
-    /// to the lobby menu).</summary>
+    /// <summary>Picks the next level and loads it on the next frame: debugLevel when set (but an arena it
+    /// names is not entered again on leaving it), else the lobby menu for LobbyMenu, else the next in the
+    /// run (lobby -> run level -> shop -> lobby; the arena goes to the lobby menu, a failed level to the
+    /// arena).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType)
     {
         bool wasRunLevel = levelCurrent != null && levels.Contains(levelCurrent);
         if (_completedLevel && wasRunLevel) levelsCompleted++;
         Level next;
-        if (_changeLevelType == ChangeLevelType.LobbyMenu) next = debugLevel != null && debugLevel != levelCurrent ? debugLevel : levelLobbyMenu;
-        else if (debugLevel != null) next = debugLevel;
+        if (debugLevel != null && !(debugLevel == levelCurrent && SemiFunc.IsLevelArena(levelCurrent))) next = debugLevel;
+        else if (_changeLevelType == ChangeLevelType.LobbyMenu) next = levelLobbyMenu;
         else if (_changeLevelType == ChangeLevelType.RunLevel) next = NextRunLevel();
+        else if (SemiFunc.IsLevelArena(levelCurrent)) next = levelLobbyMenu;
         else if (_levelFailed) next = levelArena.Count > 0 ? levelArena[0] : levelLobbyMenu;
         else if (levelCurrent == levelLobbyMenu) next = levelLobby;
         else if (levelCurrent == levelLobby) next = NextRunLevel();
         else if (wasRunLevel) next = levelShop.Count > 0 ? levelShop[0] : levelLobby;
-        else if (SemiFunc.IsLevelArena(levelCurrent)) next = levelLobbyMenu;
         else next = levelLobby;
         if (wasRunLevel) previousRunLevel = levelCurrent;
         GameStandIn.Log("Changing level: " + (levelCurrent != null ? levelCurrent.name : "-") + " -> " + (next != null ? next.name : "-")

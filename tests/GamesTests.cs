@@ -126,6 +126,14 @@ public class GamesTests
     }
 
     [Fact]
+    public void Endgame_BackToLobby_LeavesTheArenaForTheLobbyMenu()
+    {
+        var run = StartRun.Go("game RunManager 0 ChangeLevel false true Normal\nframes 30\n" + HelpTests.Open + "tap Round\nframes 2\ntap Back to lobby\nframes 30",
+            cfg: "[MiniGames]\nEndgameChoice = BattleRoyale\n");
+        Assert.Contains("[Game] Changing level: Level - Arena -> Level - Lobby Menu (completed=False, failed=True, Normal).", run.Output);
+    }
+
+    [Fact]
     public void Stray_MovedBackInThreeTimes_ThenCountedOut()
     {
         string fall = "game PlayerAvatar 1 SpawnRPC 0,-200,0\nframes 240\n";
