@@ -119,9 +119,9 @@ public class GamesTests
     {
         var run = StartRun.Go($"game PunManager 0 TesterUpgradeCommandRPC {P2} Health 5\n" + Play(game) + "game Arena 0 StateSet 3\nframes 10\n"
             + KillAll + "frames 300\nworld", cfg: "[MiniGames]\n" + cfg);
-        string w = run.Output.Substring(run.Output.LastIndexOf("\nLevel: ") + 1);
+        string w = run.Worlds[^1];
         Assert.Contains("Mini-game over — returning to " + level + ".", run.Output);
-        Assert.StartsWith($"Level: {level}  debugLevel: -", w);
+        Assert.StartsWith($"{level}  debugLevel: -", w);
         Assert.EndsWith("upgrades: Health=5", Player(w, P2));
     }
 
@@ -199,6 +199,6 @@ public class GamesTests
         var run = StartRun.Go("key F9\n" + Play("Arena") + "frames 30\n" + $"click {C("Arena")}\nframes 30\nworld", cfg: "[MiniGames]\n" + setting);
         Assert.Equal(cleared, run.Output.Contains("an arena game is starting."));
         Assert.Equal(restored, run.Output.Contains("the arena game is over."));
-        Assert.Equal(!cleared || restored, Player(run.Output.Substring(run.Output.LastIndexOf("Level: ")), "76561198000000001").Contains("  god"));
+        Assert.Equal(!cleared || restored, Player(run.Worlds[^1], "76561198000000001").Contains("  god"));
     }
 }

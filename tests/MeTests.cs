@@ -22,8 +22,6 @@ public class MeTests
         StartRun.Go($"{OpenMe}\nclick {C("Spawn one-shot gun")}\nworld").Output, @"BOOMSTICK.*grab #(\d+)").Groups[1].Value));
     static string ShootGnome => $"game PhysGrabObject {GunGrab.Value} Teleport 15,1,20\ngame ItemGun 1 ShootBulletRPC\nworld";
 
-    /// <summary>The world dumps in order; each starts at its "Level:" line.</summary>
-    static string[] Worlds(StartRun run) => run.Output.Split("\nLevel: ").Skip(1).ToArray();
     static string Line(string world, string start) => world.Split('\n').First(l => l.TrimStart().StartsWith(start));
     static float[] Vec(string line, string label)
     {
@@ -39,7 +37,7 @@ public class MeTests
     {
         var run = StartRun.Go("key F7\nkey Space\nkey Space\nkey Space\nworld\nkey F8\nworld\nkey F8\nkey F7\nkey Space\nworld",
             cfg: "[Flight]\nSpeed = 25\n");
-        var w = Worlds(run);
+        var w = run.Worlds;
         Assert.Contains("Flight: ON", run.Output);
         Assert.Contains("gravity off 0", Self(w[0]));
         float y = HostY(w[0]);   // whole physics steps of 25 m/s × 0.02 s
@@ -53,7 +51,7 @@ public class MeTests
     [Fact]
     public void NoclipOffWhileFlyingTurnsCollidersBackOnAndKeepsFlying()
     {
-        var w = Worlds(StartRun.Go("key F7\nkey F8\nkey F8\nworld"));
+        var w = StartRun.Go("key F7\nkey F8\nkey F8\nworld").Worlds;
         Assert.Contains("gravity off 0  colliders off 0", Self(w[0]));
     }
 
@@ -63,7 +61,7 @@ public class MeTests
         var run = StartRun.Go("key F10\ngame EnemyHealth 1 Hurt 5\nkey F10\ngame EnemyHealth 0 Hurt 5\nworld");
         Assert.Contains("One-shot: ON. Any hit kills.", run.Output);
         Assert.Contains("'Enemy - Robe' was killed.", run.Output);
-        var w = Worlds(run)[0];
+        var w = run.Worlds[0];
         Assert.Contains("hp 0/300", Line(w, "Enemy - Robe"));
         Assert.Contains("hp 15/20  spawned", Line(w, "Enemy - Gnome"));
     }
@@ -76,7 +74,7 @@ public class MeTests
         Assert.Contains("Spawned 'BOOMSTICK'. One-shot is ON.", run.Output);
         Assert.Contains("One-shot: OFF.", run.Output);
         Assert.Contains("'Enemy - Gnome' was killed.", run.Output);
-        Assert.Contains("LanviVan BOOMSTICK  battery 100", Worlds(run)[0]);
+        Assert.Contains("LanviVan BOOMSTICK  battery 100", run.Worlds[0]);
     }
 
     [Theory]
@@ -85,7 +83,7 @@ public class MeTests
     public void BoomstickRulesOffLeaveAPlainShotOrDrainTheBattery(string rule, string gnome, string battery)
     {
         var run = StartRun.Go($"{OpenMe}\nclick {C("Spawn one-shot gun")}\nkey F10\n{ShootGnome}", cfg: "[Gun]\n" + rule + "\n");
-        var w = Worlds(run)[0];
+        var w = run.Worlds[0];
         Assert.Contains(gnome, Line(w, "Enemy - Gnome"));
         Assert.Contains("LanviVan BOOMSTICK  " + battery, w);
     }
@@ -95,7 +93,7 @@ public class MeTests
     {
         var run = StartRun.Go($"{OpenMe}\nclick {C("Spawn one-shot gun")}\nworld", cfg: "[Gun]\nGunItemName = zzz\n");
         Assert.Contains("No item matching 'zzz'", run.Output);
-        Assert.DoesNotContain("BOOMSTICK", Worlds(run)[0]);
+        Assert.DoesNotContain("BOOMSTICK", run.Worlds[0]);
     }
 
     [Fact]
@@ -103,7 +101,7 @@ public class MeTests
     {
         var run = StartRun.Go($"{OpenMe}\ntype {C("Cash $K", 1)} 5000000000\nclick {C("Set cash")}\nframes 2\nworld\n"
             + $"click {C("×10")}\nframes 2\nworld\ntype {C("Go to level", -1)} 3\nclick {C("Go to level")}\nframes 5\nworld");
-        var w = Worlds(run);
+        var w = run.Worlds;
         Assert.Contains("Balance set to $5,000,000,000K.", run.Output);
         Assert.Contains("currency: $2147483647K  extracted: $0  hud $5,000,000,000K", w[0]);
         Assert.Contains("hud $50,000,000,000K", w[1]);
@@ -116,7 +114,7 @@ public class MeTests
     {
         var run = StartRun.Go($"{OpenMe}\ntype {C("Cash $K", 1)} 5000000000\nclick {C("Set cash")}\nframes 2\nworld", cfg: "[Money]\nBeyondInt = false\n");
         Assert.Contains("Cash set to 2147483647.", run.Output);
-        Assert.Contains("currency: $2147483647K  extracted: $0  hud $2147483647K", Worlds(run)[0]);
+        Assert.Contains("currency: $2147483647K  extracted: $0  hud $2147483647K", run.Worlds[0]);
     }
 
     [Fact]
@@ -125,7 +123,7 @@ public class MeTests
         var run = StartRun.Go($"{OpenMe}\ntype {C("Cash $K", 1)} 5000000000\nclick {C("Set cash")}\nkey Backquote\n"
             + "game ExtractionPoint 0 HaulGoalSet 100\ngame ExtractionPoint 0 StateSet Active\n"
             + "game PhysGrabObject 11 Teleport 20,1,0\nframes 200\nworld\ngame StatsManager 0 RunStartStats\nframes 2\nworld");
-        var w = Worlds(run);
+        var w = run.Worlds;
         var earned = Regex.Match(run.Output, @"Extracted \$(\d+)").Groups[1].Value;
         Assert.Contains("hud $" + (5000000000L + long.Parse(earned) / 1000).ToString("N0", CultureInfo.InvariantCulture) + "K", w[0]);
         Assert.Contains("currency: $0K  extracted: $0  hud $0K", w[1]);
@@ -136,7 +134,7 @@ public class MeTests
     {
         var run = StartRun.Go($"{OpenMe}\nclick {C("Third person")}\nclick {C("Wings always showing")}\nclick {C("Eyes", 2)}\n"
             + $"click {C("Spin Y")}\nclick {C("Torch", 3)}\nframes 30\nworld");
-        var w = Worlds(run)[0];
+        var w = run.Worlds[0];
         string self = Self(w);
         float[] cam = Vec(self, "camera "), at = Vec(Line(w, "Host  actor"), " at ");
         Assert.True(cam[2] < at[2] - 2f && cam[1] > at[1] + 1.6f, self);
@@ -152,7 +150,7 @@ public class MeTests
     {
         var run = StartRun.Go($"{OpenMe}\nframes 20\nclick {C("Freeze pose")}\nframes 10\nworld\nframes 20\nworld\n"
             + $"click {C("Off")}\nclick {C("Default")}\nframes 10\nworld", cfg: "[Visuals]\nSpinMode = Spin Y\nFlashlightColor = Red\n");
-        var w = Worlds(run);
+        var w = run.Worlds;
         float frozen = Vec(Self(w[0]), "sent rotation ")[1];
         Assert.True(frozen > 1f);
         Assert.Equal(frozen, Vec(Self(w[1]), "sent rotation ")[1]);
@@ -186,7 +184,7 @@ public class MeTests
     {
         var run = StartRun.Go("game ItemEquippable 1 RequestEquip 2 1001\nkey Digit4\nworld\nframes 40\nkey Digit4\nworld",
             cfg: "[Inventory]\nFourthSlot = true\n");
-        var w = Worlds(run);
+        var w = run.Worlds;
         Assert.Contains("Fourth slot swap — now holding 'nothing', stashed 'Item Gun Handgun'.", run.Output);
         Assert.Contains("at (0.00, -600.00, 0.00)", Line(w[0], "Item Gun Handgun"));
         Assert.Contains("3: empty", w[0]);
@@ -209,8 +207,8 @@ public class MeTests
     public void FlyAndNoclipFromButtonsRestoreGravityAndColliders()
     {
         // A click lands in OnGUI, so the next physics step runs before Tick saves the gravity.
-        var w = Worlds(StartRun.Go($"{OpenMe}\nclick {C("Fly")}\nframes 3\nclick {C("Fly")}\nframes 3\nworld\n"
-            + $"click {C("Noclip  [F8]")}\nframes 3\nworld\nclick {C("Noclip  [F8]")}\nframes 3\nworld"));
+        var w = (StartRun.Go($"{OpenMe}\nclick {C("Fly")}\nframes 3\nclick {C("Fly")}\nframes 3\nworld\n"
+            + $"click {C("Noclip  [F8]")}\nframes 3\nworld\nclick {C("Noclip  [F8]")}\nframes 3\nworld")).Worlds;
         Assert.Contains("gravity on 30  colliders off 0", Self(w[0]));
         Assert.Matches(@"gravity off 0  colliders off [1-9]", Self(w[1]));
         Assert.Contains("gravity on 30  colliders off 0", Self(w[2]));

@@ -24,7 +24,6 @@ public class RulesTabTests
     static int Grab(string name, int nth = 0) =>
         int.Parse(Regex.Matches(Base.Value, Regex.Escape(name) + @"[^\n]*grab #(\d+)")[nth].Groups[1].Value);
 
-    static string[] Worlds(StartRun run) => run.Output.Split("\nLevel: ").Skip(1).ToArray();
     static string Line(string world, string start) => world.Split('\n').First(l => l.TrimStart().StartsWith(start));
     static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
     static float Num(string text, string pattern) => float.Parse(Regex.Match(text, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
@@ -40,7 +39,7 @@ public class RulesTabTests
             + "game PhysGrabber 0 ReleaseObjectRPC false 0 -1 -1\n"
             + $"game PhysGrabObject {griffin} Teleport 20,0.5,0 0,0,0\nframes 60\nworld\n"    // the quota in, clown not held
             + $"game PhysGrabObject {clown} GrabStartedRPC 1001\nframes 150\nworld");
-        var w = Worlds(run);
+        var w = run.Worlds;
         Assert.Contains("Clown finish: spawned 'Valuable Manor Clown(Clone)'", run.Output);
         Assert.Contains("Manor Clown(Clone)  $0", w[0]);
         Assert.Contains("Extraction Point A  view 3  Active  haul $0/$2000", w[0]);
@@ -73,7 +72,7 @@ public class RulesTabTests
         var run = StartRun.Go((shared ? $"{OpenRules}\n{Click("Shared upgrades")}\n" : "")
             + $"game PunManager 0 UpgradePlayerHealth {P2} 2\ngame PunManager 0 UpgradePlayerGrabRange {P3} 1\nframes 60\n"
             + "game NetworkManager 0 PlayerJoin Late\nframes 300\nworld");
-        string w = Worlds(run)[0];
+        string w = run.Worlds[0];
         Assert.Contains("Late  actor 4", w);
         if (shared)
         {
@@ -94,7 +93,7 @@ public class RulesTabTests
     {
         var run = StartRun.Go($"{OpenRules}\n{Click("Upgrades on the map")}\nframes 2\nworld\n{Click("Scatter some now")}\nframes 2\nworld",
             cfg: "[Upgrades]\nMapUpgradesRandom = false\nMapUpgradesCount = 2\n");
-        var w = Worlds(run);
+        var w = run.Worlds;
         Assert.Equal(2, Count(run.Output, "Map upgrades: spawned 2 upgrade item(s) into the level."));
         Assert.Equal(new[] { 2, 4 }, w.Select(x => Count(x, "Item Upgrade ")));
         var levelPoints = new[] { "(10.00, 1.00, 10.00)", "(-10.00, 1.00, 10.00)", "(15.00, 1.00, 25.00)", "(-15.00, 1.00, 25.00)", "(5.00, 1.00, 40.00)", "(-5.00, 1.00, 40.00)" };
@@ -117,7 +116,7 @@ public class RulesTabTests
     {
         var run = StartRun.Go($"{OpenRules}\n{Click("Upgrade caps")}\ngame PunManager 0 UpgradePlayerSprintSpeed {P2} 7\nframes 120\nworld");
         Assert.Contains("Capped Player 2's Speed: 7 -> 5.", run.Output);
-        Assert.Contains("upgrades: Speed=5\n", Worlds(run)[0]);
+        Assert.Contains("upgrades: Speed=5\n", run.Worlds[0]);
     }
 
     [Fact]
@@ -126,7 +125,7 @@ public class RulesTabTests
         var run = StartRun.Go($"game PunManager 0 UpgradePlayerHealth {P2} 5\ngame PunManager 0 UpgradePlayerSprintSpeed {P2} 7\n"
             + $"game PunManager 0 UpgradePlayerEnergy {P2} 4\nframes 120\nworld",
             cfg: "[UpgradeCaps]\nEnabled = true\nLimits = health:3, Speed, Health:x, Stamina:-1\n");
-        Assert.Contains("upgrades: Health=3 Stamina=4 Speed=7\n", Worlds(run)[0]);
+        Assert.Contains("upgrades: Health=3 Stamina=4 Speed=7\n", run.Worlds[0]);
         Assert.Single(run.Lines("Capped "));
     }
 
@@ -139,7 +138,7 @@ public class RulesTabTests
         var run = StartRun.Go((far ? $"game PhysGrabObject {Grab("Item Grenade Explosive", 1)} Teleport 10,0.3,1 0,0,0\n" : "")
             + "game ItemGrenade 0 TickStart\nframes 182\nworld\nframes 40", cfg: $"[Grenades]\nChainReaction = {chain}\n");
         Assert.Equal(explosions, Count(run.Output, "' exploded."));
-        Assert.Equal(explosions == 2, Worlds(run)[0].Contains("Item Grenade Explosive  lit"));
+        Assert.Equal(explosions == 2, run.Worlds[0].Contains("Item Grenade Explosive  lit"));
     }
 
     [Theory]
@@ -161,8 +160,8 @@ public class RulesTabTests
     [InlineData(3f)]
     public void TheTokenMachineRunsDownAtTheConfiguredSpeed(float speed)
     {
-        var w = Worlds(StartRun.Go("game RunManager 0 ChangeLevel true false Normal\nframes 3\nworld\nframes 60\nworld",
-            cfg: $"[Cosmetics]\nTokenSpeed = {speed.ToString(CultureInfo.InvariantCulture)}\n"));
+        var w = (StartRun.Go("game RunManager 0 ChangeLevel true false Normal\nframes 3\nworld\nframes 60\nworld",
+            cfg: $"[Cosmetics]\nTokenSpeed = {speed.ToString(CultureInfo.InvariantCulture)}\n")).Worlds;
         const string timer = @"Cosmetic machine: next token in ([\d.]+) s";
         Assert.InRange(Num(w[0], timer) - Num(w[1], timer), speed - 0.15f, speed + 0.15f);
     }
@@ -177,7 +176,7 @@ public class RulesTabTests
             + $"game PhysGrabObject {Grab("Griffin Statue")} GrabStartedRPC 2001\nframes 2\n"
             + $"game PhysGrabObject {Grab("Item Cart Medium")} GrabStartedRPC 3001\nframes 2\nworld",
             cfg: $"[Moderation]\nHostOnlyReach = {reach}\n");
-        string w = Worlds(run)[0];
+        string w = run.Worlds[0];
         Assert.Equal(held, Line(w, "Valuable Wizard Griffin Statue").Contains(" held"));
         Assert.Contains(" held", Line(w, "Cart: "));   // a grab from near by stands
         Assert.Equal(!held, run.Output.Contains("[Photon] RPC ReleaseObjectRPC to actor 2"));
@@ -191,7 +190,7 @@ public class RulesTabTests
     {
         string toggle = Click("Guests can use GameTools");
         var run = StartRun.Go($"{OpenRules}\n{toggle}\nframes 70\nworld\n{toggle}\nframes 70\nworld", mods ? "host --players 3 --mods" : "host --players 3");
-        var w = Worlds(run);
+        var w = run.Worlds;
         Assert.Contains("Room properties: GT_ProhibitOthers=True", w[0]);
         Assert.Contains("Room properties: GT_ProhibitOthers=False", w[1]);
         Assert.Contains("GameToolsGuests = true", run.Cfg);
@@ -236,7 +235,7 @@ public class RulesTabTests
     {
         var run = StartRun.Go($"{OpenRules}\n{Click("Physics tuning")}\nframes 70\nworld\n{Click("Sleep distant objects")}\nframes 70\nworld\n"
             + $"{Click("Physics tuning")}\nframes 70\nworld", cfg: "[Physics]\nTickRate = 25\n");
-        var w = Worlds(run);
+        var w = run.Worlds;
         Assert.Contains("[LanviVan/PHYS] baseline sleep=0.005 maxDelta=0.33333334 fixed=0.02 solver=6/1", run.Output);
         Assert.Contains("sleep 0.03  max delta 0.1  fixed 0.04  solver 4/1  bodies asleep 0", Line(w[0], "Engine:"));
         int slept = (int)Num(run.Output, @"\[LanviVan/PHYS\] slept (\d+) distant idle object");
@@ -254,7 +253,7 @@ public class RulesTabTests
         var run = StartRun.Go("game PlayerEyes 0 LookAtTransform\ngame PlayerAvatar 0 Unlink\nframes 3\ngame Inventory 0 GetSpotByIndex 7\n"
             + "game MenuManager 0 PageOpen Pause\nkey Tab\ngame MenuManager 0 PageCloseAll\nframes 70\nworld",
             cfg: guards ? null : "[Compatibility]\nGuardPlayerEyes = false\nRunInBackground = false\n[Menu]\nBlockMapInMenu = false\n");
-        string w = Worlds(run)[0];
+        string w = run.Worlds[0];
         Assert.Contains("[start] Inventory#0.GetSpotByIndex -> done", run.Output);   // index 7 of 3 slots
         Assert.Contains("Map tool: up " + (guards ? 0 : 1) + " frame(s)", w);
         Assert.Contains("run in background " + (guards ? "on" : "off"), Line(w, "Engine:"));
@@ -276,6 +275,6 @@ public class RulesTabTests
             cfg: $"[Performance]\nCapUpgradeLoops = {fixes}\nSteadyAimAtHighFps = {fixes}\n");
         Assert.DoesNotContain("Upgrade loop cap: no read", run.Output);
         Assert.DoesNotContain("Steady aim: expected", run.Output);
-        Assert.Contains($"aim yaw {yaw}  climb strength {climb}  head recharge {recharge}", Worlds(run)[0]);
+        Assert.Contains($"aim yaw {yaw}  climb strength {climb}  head recharge {recharge}", run.Worlds[0]);
     }
 }

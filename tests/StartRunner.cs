@@ -16,6 +16,9 @@ public sealed class StartRun
     /// <summary>The lines of one kind of log line, e.g. Lines("[LanviVan/CART]").</summary>
     public string[] Lines(string marker) => Output.Split('\n').Where(l => l.Contains(marker)).ToArray();
 
+    /// <summary>The `world` dumps in order, each from just after its "Level: ".</summary>
+    public string[] Worlds => Output.Split("\nLevel: ").Skip(1).ToArray();
+
     /// <summary>The control number of the first control in the last `menu` listing with this text.</summary>
     public int Control(string text)
     {
