@@ -291,13 +291,13 @@ public class RunManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeLevel(bool _completedLevel, bool _levelFailed, ChangeLevelType _changeLevelType)
     {
-        bool wasRunLevel = levelCurrent != null && levels.Contains(levelCurrent);
+        bool wasRunLevel = levelCurrent != null && levels.Contains(levelCurrent), wasArena = SemiFunc.IsLevelArena(levelCurrent);
         if (_completedLevel && wasRunLevel) levelsCompleted++;
         Level next;
-        if (debugLevel != null && !(debugLevel == levelCurrent && SemiFunc.IsLevelArena(levelCurrent))) next = debugLevel;
+        if (debugLevel != null && !(wasArena && debugLevel == levelCurrent)) next = debugLevel;
         else if (_changeLevelType == ChangeLevelType.LobbyMenu) next = levelLobbyMenu;
         else if (_changeLevelType == ChangeLevelType.RunLevel) next = NextRunLevel();
-        else if (SemiFunc.IsLevelArena(levelCurrent)) next = levelLobbyMenu;
+        else if (wasArena) next = levelLobbyMenu;
         else if (_levelFailed) next = levelArena.Count > 0 ? levelArena[0] : levelLobbyMenu;
         else if (levelCurrent == levelLobbyMenu) next = levelLobby;
         else if (levelCurrent == levelLobby) next = NextRunLevel();
