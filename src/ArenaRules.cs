@@ -69,6 +69,7 @@ namespace LanviVan
         public static void End()
         {
             Sumo = false;
+            _arrived = false;
             // ForgetLives also clears _endgame.
             ForgetLives();
             // Nothing is restored after Discard or BeginEndgame, or when Begin never ran.
