@@ -53,6 +53,7 @@ internal static class FlightController
         {
             // Player destroyed while flying (died/left) — forget the state so a
             // respawned controller isn't driven through a dead one.
+            RestoreColliders();
             _applied = false;
             return;
         }
