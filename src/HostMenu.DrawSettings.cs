@@ -69,7 +69,7 @@ namespace LanviVan
             Ui.Heading("Window");
             Ui.BeginRow();
             if (Ui.Button("Fill the screen", null, 0f))
-            { Plugin.MenuX.Value = 0f; Plugin.MenuY.Value = 0f;
+            { Plugin.MenuX.Value = 0f; Plugin.MenuY.Value = 0f; _placed = false;
               // Larger than any screen; PlaceWindow clamps both to the usable area less 8px.
               Plugin.MenuWidth.Value = 8000f; Plugin.MenuHeight.Value = 6000f; }
             if (Ui.Button("Default size", null, 0f))

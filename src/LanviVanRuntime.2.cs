@@ -104,6 +104,9 @@ namespace LanviVan
         /// again.
         /// </summary>
         private float _nextCommit;
+        // Set once the position has been read from config; after that the window's own
+        // position is kept, so a drag is not undone between commits.
+        private bool _placed;
         // The footer's height, and the bottom of the body it sits under — for sizing
         // the body from measurements rather than from a number.
         private float _footerHeight;
@@ -258,7 +261,7 @@ namespace LanviVan
                 GUI.matrix = Matrix4x4.identity;
 
 
-                // Re-clamps the window from config on every call, so a position saved on a larger
+                // Re-clamps the window on every call, so a position saved on a larger
                 // screen is pulled back onto this one.
                 PlaceWindow();
 
@@ -300,8 +303,9 @@ namespace LanviVan
             _win.height = Mathf.Clamp(Plugin.MenuHeight.Value, minH, Mathf.Max(minH, height - 8f));
             // A window as wide as the area pins to x = 0 instead of getting a negative upper
             // bound.
-            _win.x = Mathf.Clamp(Plugin.MenuX.Value, 0f, Mathf.Max(0f, width - _win.width));
-            _win.y = Mathf.Clamp(Plugin.MenuY.Value, 0f, Mathf.Max(0f, height - _win.height));
+            _win.x = Mathf.Clamp(_placed ? _win.x : Plugin.MenuX.Value, 0f, Mathf.Max(0f, width - _win.width));
+            _win.y = Mathf.Clamp(_placed ? _win.y : Plugin.MenuY.Value, 0f, Mathf.Max(0f, height - _win.height));
+            _placed = true;
         }
 
         void CommitWindow()
