@@ -1639,6 +1639,9 @@ namespace LanviVan
                 {
                     // Writes the Key enum value back to the entry.
                     _rebinding.BoxedValue = key;
+                    // The key is still held on the next frame, so it counts as already down.
+                    _hotkeyWas[key] = true;
+                    if (_rebinding == Plugin.MenuKey) _keyWasDown = true;
                     _rebinding = null;
                     return;
                 }
