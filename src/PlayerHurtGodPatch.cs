@@ -50,7 +50,7 @@ namespace LanviVan
 
     /// <summary>
     /// A tumble request that didn't come from player input: refused for the local player while
-    /// flying or in noclip; otherwise let through only while hosting and the player isn't
+    /// flying or in noclip; otherwise let through unless hosting and the player is
     /// tumble-blocked.
     /// </summary>
     [HarmonyPatch(typeof(PlayerTumble), "TumbleRequest")]
@@ -69,7 +69,7 @@ namespace LanviVan
                 if (FlightController.Flying || FlightController.Noclip) return false;
             }
 
-            return HostGate.Active && !PlayerPunish.IsTumbleBlocked(avatar);
+            return !HostGate.Active || !PlayerPunish.IsTumbleBlocked(avatar);
         }
     }
 
