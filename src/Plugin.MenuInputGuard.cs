@@ -74,9 +74,9 @@ namespace LanviVan
             {
                 if (!MenuInputGuard.Blocks(key))
                     return true;
-                // A key that was released while the menu was open counts as released,
+                // Blocked releases read as not released; holds already read as not held,
                 // so the player isn't left holding a movement key afterwards.
-                __result = true;
+                __result = false;
                 return false;
             }
         }
