@@ -49,6 +49,11 @@ namespace LanviVan
         /// unscaledTime before which CommitWindow writes nothing.
         /// </summary>
         private float _nextCommit;
+        /// <summary>
+        /// Set once the position has been read from the config; after that the window keeps its
+        /// own position, so a drag is not undone before it is committed.
+        /// </summary>
+        private bool _placed;
 
         // Bodies scroll inside their own ScrollView so a long draft, a long tab or a
         // long mod config still gets out. The window keeps whatever size you gave it.
@@ -395,7 +400,7 @@ namespace LanviVan
             }
         }
 
-        /// <summary>Size and place the window from the config, kept on the usable screen.</summary>
+        /// <summary>Size the window from the config and place it, kept on the usable screen.</summary>
         private void PlaceWindow()
         {
             MenuMetrics.LogIfChanged();
@@ -411,18 +416,18 @@ namespace LanviVan
             _win.height = Mathf.Clamp(Plugin.MenuHeight.Value, minH, Mathf.Max(minH, screenH - 8f));
             // Keeps the right and bottom edges on screen. Example: usable width 1920 and window
             // width 800 allow x from 0 to 1120. A window wider than the screen is pinned at 0.
-            _win.x = Mathf.Clamp(Plugin.MenuX.Value, 0f, Mathf.Max(0f, screenW - _win.width));
-            _win.y = Mathf.Clamp(Plugin.MenuY.Value, 0f, Mathf.Max(0f, screenH - _win.height));
+            _win.x = Mathf.Clamp(_placed ? _win.x : Plugin.MenuX.Value, 0f, Mathf.Max(0f, screenW - _win.width));
+            _win.y = Mathf.Clamp(_placed ? _win.y : Plugin.MenuY.Value, 0f, Mathf.Max(0f, screenH - _win.height));
+            _placed = true;
         }
 
         // A dragged window writes its position back at most twice a second.
         private void CommitWindow()
         {
-            // PlaceWindow rebuilds _win from the config on every OnGUI pass, so the config values
-            // are what get drawn. A dragged position is kept only once it is written here. The
-            // early return keeps writes to at most one every 0.5 s. The final resting spot is
-            // still saved on a later pass, because the check compares against the stored values
-            // rather than waiting for another drag.
+            // PlaceWindow keeps a dragged position in _win until it is written here. The early
+            // return keeps writes to at most one every 0.5 s. The final resting spot is still saved
+            // on a later pass, because the check compares against the stored values rather than
+            // waiting for another drag.
             if (Time.unscaledTime < _nextCommit) return;
             if (Mathf.Approximately(_win.x, Plugin.MenuX.Value) && Mathf.Approximately(_win.y, Plugin.MenuY.Value)) return;
             _nextCommit = Time.unscaledTime + 0.5f;
@@ -1428,6 +1433,7 @@ namespace LanviVan
             {
                 Plugin.MenuX.Value = 0f;
                 Plugin.MenuY.Value = 0f;
+                _placed = false;
                 // Deliberately oversized. PlaceWindow clamps it to the screen less 8 px.
                 Plugin.MenuWidth.Value = 8000f;
                 Plugin.MenuHeight.Value = 6000f;

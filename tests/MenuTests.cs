@@ -226,4 +226,13 @@ public class MenuTests
         foreach (var (key, value) in new[] { ("Width", "1192"), ("Height", "842"), ("X", "124"), ("Y", "74") })
             Assert.Equal(value, Cfg(run, "Menu", key));
     }
+
+    [Fact]
+    public void TitleDragRightAfterAnotherIsKept()
+    {
+        // The second drag ends within 0.5 s of the first one's save; it is saved on a later pass.
+        var run = Play("key Backquote", "drag 0 100 50", "drag 0 100 50", "frames 40");
+        Assert.Equal("224", Cfg(run, "Menu", "X"));
+        Assert.Equal("124", Cfg(run, "Menu", "Y"));
+    }
 }
