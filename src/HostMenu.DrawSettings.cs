@@ -322,8 +322,10 @@ namespace LanviVan
             {
                 if (k == Key.None || k == Key.Escape) continue;
                 var ctrl = kb[k];
+                // The key is still held on the next frame, so it counts as already down.
                 if (ctrl != null && ctrl.wasPressedThisFrame)
-                { _rebinding.BoxedValue = k; _rebinding = null; break; }
+                { _rebinding.BoxedValue = k; _hotkeyWas[k] = true; if (_rebinding == Plugin.MenuKey) _keyWasDown = true;
+                  _rebinding = null; break; }
             }
         }
 
