@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace LanviVan
 {
-    // UPG-001. Upgrade ceilings per player, enforced by the host for itself and everyone
+    // Upgrade ceilings per player, enforced by the host for itself and everyone
     // else. The caps come from the UpgradeLimits setting ("name:cap,name:cap"). Any level
     // above its cap is reverted through the game's own TesterUpgradeCommandRPC, after
     // excusing the player with AntiCheat and marking the echo for UpgradeShare.
@@ -81,7 +81,7 @@ namespace LanviVan
             }
         }
 
-        // WHL-001: "at cap" means every player is at the cap. Disabled or no cap = false:
+        // "at cap" means every player is at the cap. Disabled or no cap = false:
         // an unreadable state must never read as capped.
         public static bool IsAtCapForEveryone(string upgradeName)
         {

@@ -5,7 +5,7 @@ using HarmonyLib;
 
 namespace LanviVan
 {
-    // UOT-001. upgradeDeathHeadBattery and upgradeTumbleClimb drive per-frame loops with
+    // upgradeDeathHeadBattery and upgradeTumbleClimb drive per-frame loops with
     // no ceiling of their own. Every read of those fields in the affected methods is routed
     // through Cap, so the loops see a bounded level while the upgrade itself keeps its
     // real value.
