@@ -174,7 +174,7 @@ internal static class Relay
             var cam = Camera.main; var p0 = cam != null ? cam.transform.position : MePosition; var f0 = cam != null ? cam.transform.forward : LookForward;
             // Field order must match HostInvoke: signature, eye position x/y/z, facing x/y/z, then
             // the argument bytes.
-            Moderation.SendToHost(new MessageWriter(11).Text(entry.Sig).Float(p0.x).Float(p0.y).Float(p0.z).Float(f0.x).Float(f0.y).Float(f0.z).Bytes(args.ToArray()).ToArray());
+            Moderation.SendToHost(new MessageWriter((byte)Moderation.Msg.Invoke).Text(entry.Sig).Float(p0.x).Float(p0.y).Float(p0.z).Float(f0.x).Float(f0.y).Float(f0.z).Bytes(args.ToArray()).ToArray());
         }
         catch (Exception e) { DevActions.Notify("Couldn't send that to the host: " + e.Message); }
         return false;
@@ -244,7 +244,7 @@ internal static class Relay
             // Pending keeps only the latest value per id. Several changes to one row inside 0.25 s
             // therefore reach the host as one message.
             _nextSettingsFlush = Time.unscaledTime + 0.25f;
-            foreach (var pair in _pendingSettings) Moderation.SendToHost(new MessageWriter(13).Text(pair.Key).Text(pair.Value).ToArray());
+            foreach (var pair in _pendingSettings) Moderation.SendToHost(new MessageWriter((byte)Moderation.Msg.SetConfig).Text(pair.Key).Text(pair.Value).ToArray());
             _pendingSettings.Clear();
         }
         if (Time.unscaledTime < _nextWatchSend) return;
@@ -261,7 +261,7 @@ internal static class Relay
         _sentWatch = _watch.Values.ToList();
         // Bumped on every send, so replies to older lists fail the check in GuestReceive.
         _watchGen++;
-        var w = new MessageWriter(12).Int(_watchGen).Int(_sentWatch.Count);
+        var w = new MessageWriter((byte)Moderation.Msg.Watch).Int(_watchGen).Int(_sentWatch.Count);
         foreach (var x in _sentWatch) w.Text(x.Sig).Bytes(x.Args);
         Moderation.SendToHost(w.ToArray());
     }
@@ -433,7 +433,7 @@ internal static class Relay
             // Losing Access ends the mirror for that actor.
             if (!Moderation.AccessForActor(actor)) { _guestWatch.Remove(actor); continue; }
             var set = _guestWatch[actor];
-            var w = new MessageWriter(4).Int(set.Gen).Int(set.Items.Count);
+            var w = new MessageWriter((byte)Moderation.Msg.Mirror).Int(set.Gen).Int(set.Items.Count);
             foreach (var (entry, argv) in set.Items)
             {
                 object result = null; var ok = false;
@@ -484,7 +484,7 @@ internal static class Relay
         // Only sent when the text differs from the last text sent to this actor.
         if (h == gw.LastSettingsHash) return;
         gw.LastSettingsHash = h;
-        var w = new MessageWriter(5).Int(rows.Count);
+        var w = new MessageWriter((byte)Moderation.Msg.Settings).Int(rows.Count);
         foreach (var (id, val) in rows) w.Text(id).Text(val);
         Moderation.SendToGuest(actor, w.ToArray());
     }
