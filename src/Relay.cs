@@ -53,16 +53,16 @@ internal static class Relay
     internal static void Echo(string message)
     {
         if (Requester == null) return;
-        var m = Moderation.ActorOf(Requester);
-        if (m > 0) Moderation.SendNotice(m, message);
+        var actor = Moderation.ActorOf(Requester);
+        if (actor > 0) Moderation.SendNotice(actor, message);
     }
 
     /// <summary>The formatted twin of <see cref="Echo"/>: the guest formats the English line in their own language.</summary>
     internal static void EchoF(string english, params object[] args)
     {
         if (Requester == null) return;
-        var m = Moderation.ActorOf(Requester);
-        if (m > 0) Moderation.SendNoticeF(m, english, args);
+        var actor = Moderation.ActorOf(Requester);
+        if (actor > 0) Moderation.SendNoticeF(actor, english, args);
     }
 
     public static bool Mirroring
@@ -89,7 +89,7 @@ internal static class Relay
     {
         // A second call does nothing, so methods are never patched twice.
         if (_installed) return; _installed = true;
-        var a = 0; var b = 0;
+        var actions = 0; var readouts = 0;
         var actionPrefix = new HarmonyMethod(typeof(Relay).GetMethod(nameof(ActionPrefix), BindingFlags.NonPublic | BindingFlags.Static));
         foreach (var (type, names) in ActionNames)
         foreach (var m in Find(type, names))
@@ -99,7 +99,7 @@ internal static class Relay
             if (m.ReturnType != typeof(void)) { Plugin.Log.LogWarning("[LanviVan] Relay: " + Sig(m) + " returns a value — not relayed."); continue; }
             if (!m.GetParameters().All(p => ArgCodec.Supports(p.ParameterType)))
             { Plugin.Log.LogWarning("[LanviVan] Relay: " + Sig(m) + " has an argument it can't send — not relayed."); continue; }
-            if (Register(m, harmony, actionPrefix)) a++;
+            if (Register(m, harmony, actionPrefix)) actions++;
         }
         foreach (var (type, names) in QueryNames)
         foreach (var m in Find(type, names))
@@ -110,9 +110,9 @@ internal static class Relay
             if (prefix == null || !m.GetParameters().All(p => ArgCodec.Supports(p.ParameterType)))
             { Plugin.Log.LogWarning("[LanviVan] Relay: can't mirror " + Sig(m) + "."); continue; }
             var hm = new HarmonyMethod(typeof(Relay).GetMethod(prefix, BindingFlags.NonPublic | BindingFlags.Static));
-            if (Register(m, harmony, hm)) b++;
+            if (Register(m, harmony, hm)) readouts++;
         }
-        Plugin.Log.LogInfo($"[LanviVan] Relay ready: {a} action(s), {b} readout(s).");
+        Plugin.Log.LogInfo($"[LanviVan] Relay ready: {actions} action(s), {readouts} readout(s).");
     }
 
     private static IEnumerable<MethodInfo> Find(Type type, string[] names)
@@ -417,7 +417,7 @@ internal static class Relay
         }
         // Carries the last settings text over, so a new watch list doesn't resend unchanged
         // settings. LastSent is not carried. The new Gen makes the first reply differ anyway.
-        if (_guestWatch.TryGetValue(actor, out var prev)) set.LastSettingsHash = prev.LastSettingsHash;
+        if (_guestWatch.TryGetValue(actor, out var prev)) set.LastSettingsText = prev.LastSettingsText;
         _guestWatch[actor] = set;
     }
 
@@ -480,10 +480,10 @@ internal static class Relay
         var rows = cfg.Keys.Where(IsLobbySetting)
                       .Select(d => (id: IdOf(d), val: cfg[d].GetSerializedValue()))
                       .Where(p => p.id.Length <= MaxString && p.val.Length <= MaxString).ToList();
-        var h = string.Join("\n", rows.Select(p => p.id + "=" + p.val));
+        var settingsText = string.Join("\n", rows.Select(p => p.id + "=" + p.val));
         // Only sent when the text differs from the last text sent to this actor.
-        if (h == gw.LastSettingsHash) return;
-        gw.LastSettingsHash = h;
+        if (settingsText == gw.LastSettingsText) return;
+        gw.LastSettingsText = settingsText;
         var w = new MessageWriter((byte)Moderation.Msg.Settings).Int(rows.Count);
         foreach (var (id, val) in rows) w.Text(id).Text(val);
         Moderation.SendToGuest(actor, w.ToArray());
@@ -645,7 +645,7 @@ internal static class Relay
     private sealed class Entry { public string Sig; public MethodInfo Method; public ParameterInfo[] Params; public bool LocalForSelf; }
     private sealed class Watched { public string Key, Sig; public byte[] Args; public float LastAsked; }
     private sealed class Bucket { public float Tokens, Stamp; }
-    private sealed class GuestWatch { public int Gen; public byte[] LastSent; public string LastSettingsHash; public List<(Entry entry, byte[] argv)> Items = new(); }
+    private sealed class GuestWatch { public int Gen; public byte[] LastSent; public string LastSettingsText; public List<(Entry entry, byte[] argv)> Items = new(); }
 
     private const int MaxWatched = 200;
     private const int MaxSettings = 2000;
