@@ -73,10 +73,9 @@ namespace LanviVan
             // One clown per point, so a repeated activation does not add a second.
             if (_byPoint.ContainsKey(pointId)) return;
 
-            string prefabPath;
             // Checked before any state exists. With no entry, ShouldBlockCompletion never holds
             // this point.
-            if (SpawnCatalog.TryGetClownPrefab(out prefabPath) == null)
+            if (SpawnCatalog.TryGetClownPrefab(out _) == null)
             {
                 Plugin.Log.LogWarning("[LanviVan] Clown finish: no clown prefab found in the item/valuable pools.");
                 return;

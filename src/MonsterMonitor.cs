@@ -67,7 +67,7 @@ namespace LanviVan
                 _rows.Add(new Row
                 {
                     Parent = ep,
-                    Name = ((UnityEngine.Object)ep).name.Replace("Enemy - ", "").Replace("Enemy ", ""),
+                    Name = ep.name.Replace("Enemy - ", "").Replace("Enemy ", ""),
                     Alive = ep.Spawned,
                     Health = health != null ? health.healthCurrent : -1,
                     HealthMax = health != null ? health.health : -1,
@@ -108,7 +108,7 @@ namespace LanviVan
         {
             if (ep == null || !DevActions.Allowed()) return;
             ep.DespawnedTimerSet(0f, false);
-            DevActions.NotifyF("'{0}' will arrive immediately.", ((UnityEngine.Object)ep).name);
+            DevActions.NotifyF("'{0}' will arrive immediately.", ep.name);
         }
 
         /// <summary>Puts the enemy into its despawn state and zeroes its spawned timer.</summary>
@@ -123,7 +123,7 @@ namespace LanviVan
                 e.CurrentState = EnemyState.Despawn;
             }
             ep.SpawnedTimerSet(0f);
-            DevActions.NotifyF("'{0}' removed.", ((UnityEngine.Object)ep).name);
+            DevActions.NotifyF("'{0}' removed.", ep.name);
         }
 
         /// <summary>Permanently destroy the network object (master client only, via network ownership).</summary>
@@ -139,7 +139,7 @@ namespace LanviVan
                     Photon.Pun.PhotonNetwork.Destroy(view);
                 else
                     UnityEngine.Object.Destroy(ep.gameObject);
-                DevActions.NotifyF("'{0}' removed for good.", ((UnityEngine.Object)ep).name);
+                DevActions.NotifyF("'{0}' removed for good.", ep.name);
             }
             catch (System.Exception ex) { Plugin.Log.LogWarning("[LanviVan] Couldn't remove monster: " + ex.Message); }
         }
@@ -160,7 +160,7 @@ namespace LanviVan
             // Otherwise the transform is set directly.
             if (e.Rigidbody != null && e.Rigidbody.physGrabObject != null) e.Rigidbody.physGrabObject.Teleport(dest, e.transform.rotation);
             else e.transform.position = dest;
-            DevActions.NotifyF("Pulled '{0}' to you.", ((UnityEngine.Object)ep).name);
+            DevActions.NotifyF("Pulled '{0}' to you.", ep.name);
         }
 
         public static void GoTo(EnemyParent ep)

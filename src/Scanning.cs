@@ -87,7 +87,7 @@ internal static class ArgCodec
             var who = r.Int();
             // A null avatar is written as -1, so any non-positive actor means "no player".
             if (who <= 0) return null;
-            return (object)Moderation.AvatarForActor(who) ?? throw new System.IO.InvalidDataException("that player has left");
+            return Moderation.AvatarForActor(who) ?? throw new System.IO.InvalidDataException("that player has left");
         }
         if (t == typeof(EnemyParent))
         {
