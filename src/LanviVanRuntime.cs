@@ -121,7 +121,7 @@ namespace LanviVan
         /// </summary>
         private const int KindAll = 0, KindEnemies = 1, KindItems = 2, KindValuables = 3, KindCrates = 4;
         private static readonly string[] SpawnKinds = { Loc.N("All"), Loc.N("Enemies"), Loc.N("Items"), Loc.N("Valuables"), Loc.N("Cosmetic crates") };
-        private int _spawnKind = 0;
+        private int _spawnKind = KindAll;
         private string _fillMoney = "50000";
         private readonly HashSet<ItemControl.Category> _tpCats = new HashSet<ItemControl.Category>();
         /// <summary>
@@ -620,7 +620,7 @@ namespace LanviVan
             // Rounds to one decimal, then clamps to 0.75 to 3. Example: 0.8 - 0.1 = 0.7 is raised
             // to 0.75, and A+ at 3.0 stays 3.0.
             float next = Mathf.Round((MenuSkin.Scale + by) * 10f) / 10f;
-            Plugin.MenuScale.Value = Mathf.Clamp(next, 0.75f, 3f);
+            Plugin.MenuScale.Value = Mathf.Clamp(next, MenuSkin.MinScale, MenuSkin.MaxScale);
         }
 
         private void DrawResizeGrip()
@@ -1415,7 +1415,7 @@ namespace LanviVan
 
             Ui.Heading("Size");
             Ui.BeginRow();
-            float scale = Ui.DeferredSlider("menu.scale", "Text and buttons {0}×", MenuSkin.Scale, 0.75f, 3f, 200f, 0.05f, "0.00");
+            float scale = Ui.DeferredSlider("menu.scale", "Text and buttons {0}×", MenuSkin.Scale, MenuSkin.MinScale, MenuSkin.MaxScale, 200f, 0.05f, "0.00");
             if (!Mathf.Approximately(scale, MenuSkin.Scale)) Plugin.MenuScale.Value = scale;
             Ui.Break();
             foreach (float preset in new[] { 1.5f, 1.75f, 2f, 2.25f, 2.5f })
