@@ -459,9 +459,9 @@ namespace LanviVan
         {
             if (!Allowed()) return;
             var dest = InFrontOfPlayer(2.5f);
-            var rot = FacingFlat();
+            var facing = FacingFlat();
             // Laid out as a pile in front of the host, across the view.
-            var across = Vector3.Cross(Vector3.up, rot).normalized;
+            var across = Vector3.Cross(Vector3.up, facing).normalized;
             int n = 0;
             int slot = 0;
             // Only loose cargo is moved. The slot advances only for moved objects, so the pile has
@@ -470,7 +470,7 @@ namespace LanviVan
             {
                 if (!LootFilter.IsLooseCargo(o)) continue;
                 LanviVan.Rules.PileLayout.Offset(slot, out float acrossM, out float upB, out float backB);
-                var p = across * acrossM + rot * backB + Vector3.up * upB;
+                var p = across * acrossM + facing * backB + Vector3.up * upB;
                 // Teleport moves the grabbable as a whole rather than just its transform.
                 o.Teleport(dest + p + Vector3.up * 0.3f, o.transform.rotation);
 
@@ -967,28 +967,28 @@ namespace LanviVan
             var rd = RoundDirector.instance;
             int current = rd != null ? Mathf.Max(0, rd.currentHaul) : 0;
             // Keeps the haul below two billion.
-            int over = 2000000000 - current;
+            int headroom = 2000000000 - current;
             // Example: a current haul of $1.5B leaves room for $500M, so asking for $1B puts in
             // $500M. A negative target puts in nothing.
-            int money = Mathf.Clamp(targetMoney, 0, Mathf.Max(0, over));
+            int money = Mathf.Clamp(targetMoney, 0, Mathf.Max(0, headroom));
             int cap = Plugin.FillMaxObjects.Value;
             // Each valuable carries up to $100M, with at most 12 of them.
             int moneyObjects = moneyPrefab == null || money <= 0 ? 0
                 : Mathf.Clamp(Mathf.CeilToInt(money / 100000000f), 1, Mathf.Min(cap, 12));
-            var dest = new FillPacker(anchor, footX, footZ, h, Mathf.Max(0f, Plugin.FillGap.Value), cap);
+            var packer = new FillPacker(anchor, footX, footZ, h, Mathf.Max(0f, Plugin.FillGap.Value), cap);
 
             // Example for the count above: $250M asks for 3 valuables, $5B for 12, and any
             // positive amount for at least 1, unless FillMaxObjects is lower.
             int moneyPlaced = 0;
-            var money1 = new List<ValuableObject>();
+            var moneyValuables = new List<ValuableObject>();
             if (moneyObjects > 0)
             {
                 int moneyFailsBefore = NetSpawn.Refused;
-                moneyPlaced = dest.Pack(moneyPrefab, moneyObjects, (pos, rot) =>
+                moneyPlaced = packer.Pack(moneyPrefab, moneyObjects, (pos, rot) =>
                 {
                     var go = SpawnAt(moneyPrefab, pos, rot);
                     var v = go != null ? go.GetComponent<ValuableObject>() : null;
-                    if (v != null) money1.Add(v);
+                    if (v != null) moneyValuables.Add(v);
                 });
                 // The packer counts every call of the callback, including spawns refused for lack
                 // of network IDs, so the refusals made during this pack are taken off.
@@ -997,20 +997,20 @@ namespace LanviVan
             // The target split across the valuables that actually exist, so the packer fitting fewer of
             // them still carries as much of the money as it can.
             long moneySpawned = 0;
-            if (money1.Count > 0)
+            if (moneyValuables.Count > 0)
             {
                 // The target is split over the valuables that actually spawned, each capped at
                 // $100M, and the remainder goes onto the first ones up to that cap. Example: $250M
                 // over 3 gives 83,333,333 each with 1 left, so the first carries 83,333,334. If
                 // only 2 spawned, each gets $100M and the last $50M has nowhere to go, so
                 // moneySpawned ends at $200M and the notice says the volume filled up first.
-                int per1 = Mathf.Min(100000000, money / money1.Count);
-                int extra = money - per1 * money1.Count;
-                for (int i = 0; i < money1.Count; i++)
+                int perValuable = Mathf.Min(100000000, money / moneyValuables.Count);
+                int extra = money - perValuable * moneyValuables.Count;
+                for (int i = 0; i < moneyValuables.Count; i++)
                 {
-                    int v = per1;
+                    int v = perValuable;
                     if (extra > 0) { int add = Mathf.Min(extra, 100000000 - v); v += add; extra -= add; }
-                    var vo = money1[i];
+                    var vo = moneyValuables[i];
                     vo.dollarValueOverride = v;
                     vo.DollarValueSetLogic();
                     moneySpawned += v;
@@ -1033,13 +1033,13 @@ namespace LanviVan
                     var pf = crates[ci];
                     int want = ci == crates.Count - 1 ? Mathf.Max(0, cap - moneyPlaced - cratesSpawned) : perType;
                     int refusedAtTypeStart = NetSpawn.Refused;
-                    int placed = dest.Pack(pf, want, (pos, rot) => SpawnAt(pf, pos, rot));
+                    int placed = packer.Pack(pf, want, (pos, rot) => SpawnAt(pf, pos, rot));
                     placed -= NetSpawn.Refused - refusedAtTypeStart;
                     cratesSpawned += placed;
                     if (placed > 0) kinds.Add($"{placed}x {pf.PrefabName}");
                     // Once the packer runs out of height or objects, later kinds would place
                     // nothing, so the loop stops.
-                    if (dest.Full) break;
+                    if (packer.Full) break;
                 }
             }
 
@@ -1049,7 +1049,7 @@ namespace LanviVan
                 ? SoloShared.Loc.F("  (asked for ${0}, but the volume filled up first)", Wealth.Format(money)) : "";
 
             // This only exceeds this fill's own count when objects from earlier fills still exist.
-            string destroyed = present > moneyPlaced + cratesSpawned
+            string presentNote = present > moneyPlaced + cratesSpawned
                 ? SoloShared.Loc.F("  ({0} filled objects now present. Use Clear if it chugs.)", present) : "";
             // Refusals are counted from the start of this call, so the partial notice covers only
             // this fill.
@@ -1058,7 +1058,7 @@ namespace LanviVan
                 NotifyF("Spawned {0} of {1}. The game has no free network IDs left: spawned enemies, items and extraction fill share about 1000. Clear the fill or kill some enemies to free some.",
                     moneyPlaced + cratesSpawned, moneyPlaced + cratesSpawned + refusedHere);
             NotifyF("Filled extraction: {0} crate(s) + {1} valuable(s) worth ${2}.{3}{4}",
-                cratesSpawned, moneyPlaced, Wealth.Format(moneySpawned), againstFootprint, destroyed);
+                cratesSpawned, moneyPlaced, Wealth.Format(moneySpawned), againstFootprint, presentNote);
             Plugin.Log.LogInfo($"[LanviVan] FillExtraction: area {b.size}, footprint {footX:0.00}x{footZ:0.00}, "
                                + $"height {h:0.00}, money {moneyPlaced} (${moneySpawned}), crates {cratesSpawned} "
                                + $"[{string.Join(", ", kinds)}], cap {cap}.");
