@@ -329,10 +329,10 @@ namespace LanviVan
                 var b = f.sharedMesh.bounds;
                 // Maps mesh-local corners into the object's local space, so child transforms count
                 // but the object's own rotation and scale do not.
-                var toFilter = toLocal * f.transform.localToWorldMatrix;
+                var filterToLocal = toLocal * f.transform.localToWorldMatrix;
                 for (int i = 0; i < 8; i++)
                 {
-                    var p = toFilter.MultiplyPoint3x4(Corner(b, i));
+                    var p = filterToLocal.MultiplyPoint3x4(Corner(b, i));
                     min = UnityEngine.Vector3.Min(min, p);
                     max = UnityEngine.Vector3.Max(max, p);
                 }
@@ -360,14 +360,14 @@ namespace LanviVan
         /// </summary>
         internal static UnityEngine.Quaternion LieFlatRotation(UnityEngine.Vector3 ownSize)
         {
-            CartLayout.FlatAxes(ownSize.x, ownSize.y, ownSize.z, out int any, out int fwd);
-            // `any` and `fwd` must differ, or LookRotation gets parallel arguments and has no
+            CartLayout.FlatAxes(ownSize.x, ownSize.y, ownSize.z, out int thin, out int fwd);
+            // `thin` and `fwd` must differ, or LookRotation gets parallel arguments and has no
             // defined roll.
-            var axis = UnityEngine.Vector3.zero; axis[any] = 1f;
+            var axis = UnityEngine.Vector3.zero; axis[thin] = 1f;
             var planeAxis = UnityEngine.Vector3.zero; planeAxis[fwd] = 1f;
-            // The inverse turns the object's local `fwd` axis onto local z and its `any` axis onto
+            // The inverse turns the object's local `fwd` axis onto local z and its `thin` axis onto
             // local y. Place then applies the cart's rotation, so `fwd` ends up along the cart's
-            // forward and `any` along the cart's up.
+            // forward and `thin` along the cart's up.
             return UnityEngine.Quaternion.Inverse(
                 UnityEngine.Quaternion.LookRotation(planeAxis, axis));
         }
@@ -686,10 +686,10 @@ namespace LanviVan
                 // Uses the same 1.5 m radius as TickGuest.
                 if ((cart.transform.position - vo.transform.position).sqrMagnitude >= 2.25f)
                     continue;
-                bool held = false;
+                bool anyColliderOn = false;
                 foreach (var c in vo.GetComponentsInChildren<Collider>(true))
-                    if (c != null && c.enabled) { held = true; break; }
-                if (!held) sum += vo.dollarValueCurrent;
+                    if (c != null && c.enabled) { anyColliderOn = true; break; }
+                if (!anyColliderOn) sum += vo.dollarValueCurrent;
             }
             return sum;
         }

@@ -171,10 +171,10 @@ public class SmallRulesTests
     [InlineData(0.5f, 2, 0.1f, 2, 1)]
     [InlineData(1, 1, 1, 0, 1)]
     [InlineData(1, 0.5f, 0.5f, 1, 0)]
-    public void CartFlatAxes(float x, float y, float z, int any, int fwd)
+    public void CartFlatAxes(float x, float y, float z, int thin, int fwd)
     {
-        CartLayout.FlatAxes(x, y, z, out var gotAny, out var gotFwd);
-        Assert.Equal((any, fwd), (gotAny, gotFwd));
+        CartLayout.FlatAxes(x, y, z, out var gotThin, out var gotFwd);
+        Assert.Equal((thin, fwd), (gotThin, gotFwd));
     }
 
     [Theory]

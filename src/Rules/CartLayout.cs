@@ -7,18 +7,18 @@ namespace LanviVan.Rules;
 public static class CartLayout
 {
     /// <summary>
-    /// <paramref name="any"/> is the thinnest axis, which goes along the cart's up so the vault
+    /// <paramref name="thin"/> is the thinnest axis, which goes along the cart's up so the vault
     /// lies as flat as it will go; <paramref name="fwd"/> is the longest of the other two, which
     /// goes along the cart's forward. Ties go to the lower index, and the two always differ.
     /// </summary>
-    public static void FlatAxes(float x, float y, float z, out int any, out int fwd)
+    public static void FlatAxes(float x, float y, float z, out int thin, out int fwd)
     {
         float[] size = { x, y, z };
-        any = 0;
+        thin = 0;
         for (int i = 1; i < 3; i++)
-            if (size[i] < size[any]) any = i;
+            if (size[i] < size[thin]) thin = i;
         fwd = -1;
         for (int i = 0; i < 3; i++)
-            if (i != any && (fwd < 0 || size[i] > size[fwd])) fwd = i;
+            if (i != thin && (fwd < 0 || size[i] > size[fwd])) fwd = i;
     }
 }
