@@ -78,11 +78,11 @@ namespace LanviVan
             // loadout levels.
             foreach (var e in _snapshot)
             {
-                var targets = e.Value;
+                var levelsBefore = e.Value;
                 foreach (var key in Upgrades)
                 {
                     int v;
-                    int levelBefore = targets.TryGetValue(key, out v) ? v : 0;
+                    int levelBefore = levelsBefore.TryGetValue(key, out v) ? v : 0;
                     SetTarget(e.Key, key, levelBefore);
                 }
             }
@@ -277,7 +277,7 @@ namespace LanviVan
             var spawns = UnityEngine.Object.FindObjectsOfType<SpawnPoint>();
             if (spawns.Length == 0) return;
             // The lowest spawn point's height minus VoidDepth.
-            float door = spawns.Min(s => s.transform.position.y) - VoidDepth;
+            float voidLine = spawns.Min(s => s.transform.position.y) - VoidDepth;
 
             foreach (var p in SemiFunc.PlayerGetAll())
             {
@@ -310,13 +310,13 @@ namespace LanviVan
                     // While tumbling, the tumble body carries the position, so that transform is
                     // measured.
                     y = (p.isTumbling && p.tumble != null ? p.tumble.transform : p.transform).position.y;
-                    if (y >= door) { _outsideSince.Remove(key); continue; }
+                    if (y >= voidLine) { _outsideSince.Remove(key); continue; }
                     float since;
                     // The first check below the line only starts the clock. The player has to stay
                     // under it for VoidDwell (3 s) before anything is done.
                     if (!_outsideSince.TryGetValue(key, out since)) { _outsideSince[key] = Time.time; continue; }
                     if (Time.time - since < VoidDwell) continue;
-                    where = "at y=" + y.ToString("0") + ", " + (door - y + VoidDepth).ToString("0") + " m under the lowest spawn point";
+                    where = "at y=" + y.ToString("0") + ", " + (voidLine - y + VoidDepth).ToString("0") + " m under the lowest spawn point";
                 }
                 _outsideSince.Remove(key);
 

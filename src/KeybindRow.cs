@@ -315,14 +315,14 @@ namespace LanviVan
             var parent = keybinds[0].transform.parent;
             // Only rows under the first row's parent count, so the gaps are measured within one
             // list.
-            var bottomUp = keybinds.Select(r => r.transform).Where(t => t.parent == parent)
+            var topDown = keybinds.Select(r => r.transform).Where(t => t.parent == parent)
                 .OrderByDescending(t => t.localPosition.y).ToList();
             // The list runs from highest to lowest y, so the last entry is the lowest row.
-            var template = bottomUp.Last();
+            var template = topDown.Last();
 
             // The page paces its rows itself, so the pace is taken from the rows instead
             // of being written down as a constant.
-            var step = RowPitch(bottomUp);
+            var step = RowPitch(topDown);
             // One step below the lowest showing child. The template's own height is used if
             // nothing lower shows.
             var y = LowestShowing(parent, template.localPosition.y) - step;

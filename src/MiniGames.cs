@@ -54,11 +54,11 @@ namespace LanviVan
         // Sumo and BattleRoyale the first other arena.
         internal static bool ChooseEndgame(RunManager rm)
         {
-            string admin = (Plugin.EndgameChoice.Value ?? "").Trim();
+            string choice = (Plugin.EndgameChoice.Value ?? "").Trim();
             // Duplicate names weight the draw. "Race,Race,Sumo" picks Race two times in three.
-            var picks = admin.Length <= 0 || admin.Equals("Random", System.StringComparison.OrdinalIgnoreCase)
+            var picks = choice.Length <= 0 || choice.Equals("Random", System.StringComparison.OrdinalIgnoreCase)
                 ? (Plugin.EndgamePool.Value ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList()
-                : new List<string> { admin };
+                : new List<string> { choice };
             if (picks.Count == 0) return false;
 
             List<Level> list = Levels();

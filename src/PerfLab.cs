@@ -208,9 +208,9 @@ namespace LanviVan
             float now = Time.unscaledTime;
             if (_nextReport <= 0f) { _nextReport = now + 5f; _windowStart = now; return; }
             if (now < _nextReport) return;
-            double era = now - _windowStart;
+            double windowSeconds = now - _windowStart;
             var sb = new System.Text.StringBuilder(512);
-            sb.Append("[LanviVan/TIMING] window=").Append(era.ToString("0.0")).Append("s frames=").Append(_frames);
+            sb.Append("[LanviVan/TIMING] window=").Append(windowSeconds.ToString("0.0")).Append("s frames=").Append(_frames);
             double moduleUs = 0, updUs = 0;
             for (int i = 0; i < (int)Slot.Count; i++)
             {

@@ -89,9 +89,9 @@ namespace LanviVan
                 if (rb == null || rb.isKinematic || rb.IsSleeping()) continue;
                 // The limit is on squared speed, so 0.05 means roughly 0.22 m/s or rad/s.
                 if (rb.velocity.sqrMagnitude > 0.05f || rb.angularVelocity.sqrMagnitude > 0.05f) continue;
-                var grabbed = rb.GetComponent<PhysGrabObject>();
+                var grabObject = rb.GetComponent<PhysGrabObject>();
                 // A held object is never slept, even when it is still and far from every player.
-                if (grabbed != null && (grabbed.grabbed || grabbed.playerGrabbing.Count > 0)) continue;
+                if (grabObject != null && (grabObject.grabbed || grabObject.playerGrabbing.Count > 0)) continue;
 
                 Vector3 p = rb.position;
                 bool nearPlayer = false;
