@@ -99,8 +99,8 @@ namespace LanviVan
                                   " — " + NameOf(_policy.LegitimateHost) + " is still in the lobby. " +
                                   $"({_blockedCount} attempt(s) this session.)");
 
-            // Remember who tried.
-            if (SemiFunc.IsMasterClientOrSingleplayer())
+            // Remember who tried, on the legitimate host's own client (no longer master here).
+            if (PhotonNetwork.LocalPlayer != null && PhotonNetwork.LocalPlayer.ActorNumber == _policy.LegitimateHost)
                 AntiCheat.Raise(SteamIdOf(newHost), NameOf(newHost),
                     "tried to take master client away from the host");
 
